@@ -400,7 +400,7 @@ public sealed class BackupEngine : IBackupEngine
 
             // Status is set to WaitingForNetwork before each sleep and is not set back here; the
             // strategy callbacks move it on once copying starts.
-            await onStatusChange(BackupRunStatus.WaitingForNetwork, ct);
+            await onStatusChange(BackupRunStatus.WaitingForDestination, ct);
             await Task.Delay(TimeSpan.FromSeconds(cfg.NetworkStartRetryDelaySec), ct);
             attempt++;
         }

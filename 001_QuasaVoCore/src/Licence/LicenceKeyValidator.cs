@@ -7,7 +7,7 @@ namespace QuasaVo.Core.Licence;
 /// <remarks>
 /// Key format - 12 bytes total:
 /// <code>
-/// Tier      : 1 byte  ('P' = Pro, anything else = Business)
+/// Tier      : 1 byte  ('P' = Pro, anything else = Personal)
 /// ExpiryDays: 3 bytes (days since 1970-01-01 epoch; 0 = lifetime)
 /// Signature : 8 bytes = first 8 bytes of HMACSHA256(secret, first 4 bytes)
 /// </code>
@@ -63,7 +63,7 @@ public static class LicenceKeyValidator
 
             // The tier byte is covered by the signature, so it cannot change without failing the
             // check above.
-            var tier = payloadBytes[0] == (byte)'P' ? LicenceTier.Pro : LicenceTier.Business;
+            var tier = payloadBytes[0] == (byte)'P' ? LicenceTier.Pro : LicenceTier.Personal;
 
             // Big-endian 24-bit day count: bytes 0x00, 0x4E, 0x20 give 20000 days.
             var days = (payloadBytes[1] << 16) | (payloadBytes[2] << 8) | payloadBytes[3];

@@ -43,4 +43,24 @@ public enum ExclusionRuleType
     /// the project start time. Parameter is the number of days (e.g., "30" for one month).
     /// </summary>
     FileNewerThanDays,
+
+    /// <summary>
+    /// Leaves out backup history (snapshots) older than N days. Parameter is the number of days.
+    /// </summary>
+    BackupHistoryOlderThanDays,
+
+    /// <summary>
+    /// Leaves out backup history (snapshots) older than a given date and time.
+    /// </summary>
+    BackupHistoryOlderThanDateTime,
+
+    /// <summary>
+    /// Caps backup space by dropping stored data older than N days. Parameter is the number of days.
+    /// </summary>
+    TotalBackupSpaceOlderThanDays,
+
+    /// <summary>
+    /// Caps backup space by dropping stored data older than a given date and time.
+    /// </summary>
+    TotalBackupSpaceOlderThanDateTime,
 }

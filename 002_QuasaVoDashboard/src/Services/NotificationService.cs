@@ -174,7 +174,7 @@ public sealed class NotificationService : IHostedService
 
         switch (run.Status)
         {
-            case BackupRunStatus.Completed:
+            case BackupRunStatus.Succeeded:
             {
                 title = "Backup completed";
                 tipIcon = WinForms.ToolTipIcon.Info;
@@ -189,7 +189,7 @@ public sealed class NotificationService : IHostedService
                 tipIcon = WinForms.ToolTipIcon.Warning;
                 body = $"{workspace}: stopped by user.";
                 break;
-            case BackupRunStatus.Abandoned:
+            case BackupRunStatus.Interrupted:
                 title = "Backup interrupted";
                 tipIcon = WinForms.ToolTipIcon.Warning;
                 body = $"{workspace}: app was closed mid-backup. It will resume automatically on next start.";

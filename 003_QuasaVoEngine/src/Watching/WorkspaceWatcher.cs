@@ -95,7 +95,7 @@ public sealed class WorkspaceWatcher : IDisposable
                 "File-change trigger disabled for '{Name}'", _workspace.Name);
         }
 
-        if (_workspace.Schedule.Frequency != ScheduleFrequency.Disabled)
+        if (_workspace.Schedule.Frequency != ScheduleFrequency.None)
         {
             _scheduleCts  = new CancellationTokenSource();
             _scheduleTask = ScheduledBackupLoopAsync(_scheduleCts.Token);

@@ -69,7 +69,7 @@ public sealed class SmtpEmailService : IEmailService
                 await client.AuthenticateAsync(s.SmtpUsername, s.SmtpPassword, ct);
 
             await client.SendAsync(message, ct);
-            await client.DisconnectAsync(quit: true, ct: ct);
+            await client.DisconnectAsync(quit: true, cancellationToken: ct);
 
             _logger.LogInformation("Email sent: '{Subject}' → {To}", subject, s.SmtpToAddress);
         }

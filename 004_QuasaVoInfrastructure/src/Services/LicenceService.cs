@@ -190,7 +190,7 @@ public sealed class LicenceService : ILicenceService, IDisposable
         if (string.IsNullOrWhiteSpace(_hmacSecret))
         {
             _log.LogError("ActivateLicenceAsync called but Licence:HmacSecret is not configured.");
-            return LicenceActivationResult.Fail(LicenceActivationError.MalformedKey);
+            return LicenceActivationResult.Fail(LicenceActivationError.InvalidKey);
         }
 
         var result = LicenceKeyValidator.Validate(rawKey, _hmacSecret);

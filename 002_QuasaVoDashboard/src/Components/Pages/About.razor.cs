@@ -150,9 +150,9 @@ public partial class About : ComponentBase
         {
             _aboutLicenceError = result.Error switch
             {
-                LicenceActivationError.InvalidKeyFormat =>
+                LicenceActivationError.InvalidKey =>
                     "Invalid key - check for typos or copy it directly from your email.",
-                LicenceActivationError.Expired =>
+                LicenceActivationError.KeyExpired =>
                     "This key has expired. Please check your renewal email for a new key.",
                 _ => "Activation failed. Please try again.",
             };

@@ -117,7 +117,7 @@ public class Home : ComponentBase, IDisposable
             // Manual and scheduleless workspaces are skipped, along with any whose schedule
             // reports no future fire time.
             var best = _workspaces
-                .Where(w => w.IsEnabled && w.Schedule is not null && w.Schedule.Frequency != ScheduleFrequency.Manual)
+                .Where(w => w.IsEnabled && w.Schedule is not null && w.Schedule.Frequency != ScheduleFrequency.None)
                 .Select(w => (w.Name, Next: w.Schedule!.GetNextFireTime(now)))
                 .Where(x => x.Next.HasValue)
                 .OrderBy(x => x.Next!.Value)
@@ -140,7 +140,7 @@ public class Home : ComponentBase, IDisposable
 
         // A non-null Frequency implies a non-null Schedule, so s can be used without further
         // checks.
-        if (ws.Schedule?.Frequency is not null and not ScheduleFrequency.Manual)
+        if (ws.Schedule?.Frequency is not null and not ScheduleFrequency.None)
         {
             var s = ws.Schedule;
             var freqDesc = s.Frequency switch
@@ -199,7 +199,7 @@ public class Home : ComponentBase, IDisposable
             // Scheduling nudge: show when there are completed backups, no schedule, and nudge not yet dismissed twice
             _showNudge = AppSettingsSvc.Current.SchedulingNudgeCount < 2
                 && _workspaces.Any(w => w.LastBackupAt.HasValue)
-                && !_workspaces.Any(w => w.Schedule is not null && w.Schedule.Frequency != ScheduleFrequency.Manual);
+                && !_workspaces.Any(w => w.Schedule is not null && w.Schedule.Frequency != ScheduleFrequency.None);
 
         }
         catch (Exception ex)
@@ -326,7 +326,7 @@ public class Home : ComponentBase, IDisposable
             // Onboarding success modal: show once on first successful onboarding run
             if (_onboardingWorkspaceId.HasValue
                 && run.WorkspaceId == _onboardingWorkspaceId.Value
-                && run.Status == BackupRunStatus.Success
+                && run.Status == BackupRunStatus.Succeeded
                 && !_showOnboardingSuccess)
             {
                 _onboardingSuccessRun      = run;
@@ -408,12 +408,12 @@ public class Home : ComponentBase, IDisposable
         // on the earlier day.
         var todayStart = DateTimeOffset.Now.Date;
         var todayRuns = recentRuns.Where(r => r.StartedAt.LocalDateTime.Date == todayStart.Date).ToList();
-        _succeededToday      = todayRuns.Count(r => r.Status == BackupRunStatus.Success);
+        _succeededToday      = todayRuns.Count(r => r.Status == BackupRunStatus.Succeeded);
         _failedToday         = todayRuns.Count(r => r.Status == BackupRunStatus.Failed);
         // Interrupted runs add their bytes because those bytes were written; Failed and Cancelled
         // runs add none.
-        _bytesToday          = todayRuns.Where(r => r.Status is BackupRunStatus.Success or BackupRunStatus.Interrupted).Sum(r => r.BytesWritten);
-        _succeededRunCount   = recentRuns.Count(r => r.Status == BackupRunStatus.Success);
+        _bytesToday          = todayRuns.Where(r => r.Status is BackupRunStatus.Succeeded or BackupRunStatus.Interrupted).Sum(r => r.BytesWritten);
+        _succeededRunCount   = recentRuns.Count(r => r.Status == BackupRunStatus.Succeeded);
 
         // This is cleared before the folder check, and the next render shows the workspace list
         // together with whatever offline flags were found.
@@ -423,7 +423,7 @@ public class Home : ComponentBase, IDisposable
         _sourcesOffline.Clear();
         // The check applies only from the DirectPacks tier up and only to enabled workspaces. It
         // runs on every reload, so an unreachable folder is probed every 10 seconds.
-        if (Licence.IsAtLeast(LicenceTier.DirectPacks))
+        if (Licence.IsAtLeast(LicenceTier.Personal))
         {
             foreach (var ws in _workspaces.Where(w => w.IsEnabled))
             {
@@ -751,7 +751,7 @@ public class Home : ComponentBase, IDisposable
     private static bool IsOverdue(Workspace ws)
     {
         if (!ws.IsEnabled) return false;
-        if (ws.Schedule is null || ws.Schedule.Frequency == ScheduleFrequency.Manual) return false;
+        if (ws.Schedule is null || ws.Schedule.Frequency == ScheduleFrequency.None) return false;
         if (!ws.LastBackupAt.HasValue) return false;
         // Every is clamped to at least 1. Weekly ignores it and always allows 168 hours, and any
         // other frequency allows 24. Example: Daily with Every 2 and a last backup 49 hours ago is
@@ -769,22 +769,22 @@ public class Home : ComponentBase, IDisposable
 
     private static string StatusClass(BackupRun? run) => run?.Status switch
     {
-        BackupRunStatus.Success => "bg-success",
+        BackupRunStatus.Succeeded => "bg-success",
         BackupRunStatus.Failed => "bg-danger",
         BackupRunStatus.Running => "bg-info",
         BackupRunStatus.Cancelled => "bg-warning text-dark",
-        BackupRunStatus.AwaitingConfirmation => "bg-warning text-dark",
+        BackupRunStatus.WaitingForDestination => "bg-warning text-dark",
         BackupRunStatus.Interrupted => "bg-warning text-dark",
         _ => "bg-secondary"
     };
 
     private static string StatusLabel(BackupRun? run) => run?.Status switch
     {
-        BackupRunStatus.Success => "OK",
+        BackupRunStatus.Succeeded => "OK",
         BackupRunStatus.Failed => "Failed",
         BackupRunStatus.Running => "Running",
         BackupRunStatus.Cancelled => "Cancelled",
-        BackupRunStatus.AwaitingConfirmation => "Waiting…",
+        BackupRunStatus.WaitingForDestination => "Waiting…",
         BackupRunStatus.Interrupted => "Interrupted",
         _ => "Never run"
     };
@@ -805,7 +805,7 @@ public class Home : ComponentBase, IDisposable
     /// </summary>
     private static string NextScheduled(Workspace ws, BackupRun? _)
     {
-        if (ws.Schedule?.Frequency is null or ScheduleFrequency.Manual)
+        if (ws.Schedule?.Frequency is null or ScheduleFrequency.None)
             return "-";
 
         var next = ws.Schedule.GetNextFireTime(DateTimeOffset.UtcNow);
@@ -1315,7 +1315,7 @@ public class Home : ComponentBase, IDisposable
         builder.CloseElement();
 
         // True when there is no schedule at all; NextScheduled then prints "-".
-        var showNextScheduled = ws.Schedule is null || ws.Schedule.Frequency != ScheduleFrequency.Manual;
+        var showNextScheduled = ws.Schedule is null || ws.Schedule.Frequency != ScheduleFrequency.None;
 
         if (last is not null)
         {
@@ -1324,7 +1324,7 @@ public class Home : ComponentBase, IDisposable
 
             builder.OpenElement(247, "dt");
             builder.AddAttribute(248, "class", "col text-muted");
-            builder.AddContent(249, last.Status == BackupRunStatus.Success ? L["DlLastSuccessfulRun"].Value : L["DlLastRun"].Value);
+            builder.AddContent(249, last.Status == BackupRunStatus.Succeeded ? L["DlLastSuccessfulRun"].Value : L["DlLastRun"].Value);
             builder.CloseElement();
             builder.OpenElement(251, "dd");
             builder.AddAttribute(252, "class", "col");
@@ -1402,7 +1402,7 @@ public class Home : ComponentBase, IDisposable
                 builder.AddContent(302, BackupErrorTranslator.Translate(last.ErrorMessage));
                 builder.CloseElement();
             }
-            else if (last.Status == BackupRunStatus.Success && last.ErrorMessage is not null)
+            else if (last.Status == BackupRunStatus.Succeeded && last.ErrorMessage is not null)
             {
                 builder.OpenElement(303, "div");
                 builder.AddAttribute(304, "class", "alert alert-warning mt-2 mb-0 p-2 small");
@@ -1613,7 +1613,7 @@ public class Home : ComponentBase, IDisposable
             builder.CloseElement();
             builder.CloseElement();
 
-            if (ws.BackupMethod == BackupMethod.Versioned)
+            if (ws.BackupMethod == BackupMethod.Incremental)
             {
                 builder.OpenElement(415, "li");
                 builder.OpenElement(416, "a");
@@ -1804,7 +1804,7 @@ public class Home : ComponentBase, IDisposable
 
             // Interrupted and successful runs that carry a message get a warning row with the
             // message shown as stored.
-            if ((run.Status == BackupRunStatus.Interrupted || run.Status == BackupRunStatus.Success) && run.ErrorMessage is not null)
+            if ((run.Status == BackupRunStatus.Interrupted || run.Status == BackupRunStatus.Succeeded) && run.ErrorMessage is not null)
             {
                 builder.OpenElement(527, "tr");
                 builder.AddAttribute(528, "class", "table-warning");
@@ -1872,7 +1872,7 @@ public class Home : ComponentBase, IDisposable
         builder.AddMarkupContent(572, "Verify your first backup →");
         builder.CloseElement();
 
-        if (ws.BackupMethod == BackupMethod.Versioned)
+        if (ws.BackupMethod == BackupMethod.Incremental)
         {
             builder.OpenElement(573, "div");
             builder.AddAttribute(574, "class", "alert alert-light border mb-3 py-2 px-3");

@@ -33,7 +33,7 @@ public partial class Onboarding : ComponentBase
 
     // Step 1
     private string _name = string.Empty;
-    private WorkspaceProfile _selectedProfile = WorkspaceProfile.Other;
+    private WorkspaceProfile _selectedProfile = WorkspaceProfile.General;
     private bool _nameInvalid;
     private bool _nameAutoFilled;
     
@@ -42,7 +42,7 @@ public partial class Onboarding : ComponentBase
         ("📷", "Photography", WorkspaceProfile.Photography),
         ("🎬", "Videography", WorkspaceProfile.Videography),
         ("🎵", "Audio", WorkspaceProfile.Audio),
-        ("📁", "Other", WorkspaceProfile.Other),
+        ("📁", "Other", WorkspaceProfile.General),
     ];
 
     // Step 2
@@ -168,7 +168,7 @@ public partial class Onboarding : ComponentBase
     {
         _selectedProfile = profile;
 
-        if (profile == WorkspaceProfile.Other)
+        if (profile == WorkspaceProfile.General)
             return;
 
         // A chip only overwrites a name that is empty or was itself filled by a chip. Typing
@@ -442,7 +442,7 @@ public partial class Onboarding : ComponentBase
             {
                 LicenceActivationError.InvalidKey =>
                     "Invalid key - check for typos or copy the key directly from your email.",
-                LicenceActivationError.Expired =>
+                LicenceActivationError.KeyExpired =>
                     "This key has expired. Please check your renewal email for a new key.",
                 _ =>
                     "Activation failed. Please try again."

@@ -80,7 +80,7 @@ internal sealed class WorkspaceConfiguration : IEntityTypeConfiguration<Workspac
         {
             s.Property(x => x.Frequency)
                 .HasConversion<string>()
-                .HasDefaultValue(ScheduleFrequency.Manual)
+                .HasDefaultValue(ScheduleFrequency.None)
                 .HasColumnName("ScheduleFrequency");
 
             s.Property(x => x.Every)

@@ -298,7 +298,7 @@ public partial class Edit : ComponentBase
             // Skip if already resolved in this form session, if destination is unchanged
             // (editing an existing backup), or if destination does not exist yet.
             if (!_destConflictResolved
-                && _model.BackupMethod == BackupMethod.SmartSync)
+                && _model.BackupMethod == BackupMethod.Mirror)
             {
                 var destCheck = _model.NasDestinationPath.Trim();
                 var destChanged = _isNew || !string.Equals(
@@ -521,7 +521,7 @@ public partial class Edit : ComponentBase
         [MaxLength(200)] public string Name { get; set; } = string.Empty;
 
         public WorkspaceProfile Profile { get; set; } = WorkspaceProfile.Archive;
-        public BackupMethod BackupMethod { get; set; } = BackupMethod.SmartSync;
+        public BackupMethod BackupMethod { get; set; } = BackupMethod.Mirror;
         public List<string> SourceFolders { get; set; } = [];
         public string NasDestinationPath { get; set; } = string.Empty;
         public int DebounceSeconds { get; set; } = 30;
@@ -529,7 +529,7 @@ public partial class Edit : ComponentBase
         public bool IsEnabled { get; set; } = true;
 
         // Schedule
-        public ScheduleFrequency ScheduleFrequency { get; set; } = ScheduleFrequency.Disabled;
+        public ScheduleFrequency ScheduleFrequency { get; set; } = ScheduleFrequency.None;
         public int ScheduleEvery { get; set; } = 1;
         public int ScheduleTimeOfDayHour { get; set; } = 2;
         public int ScheduleTimeOfDayMinute { get; set; } = 0;
@@ -589,7 +589,7 @@ public partial class Edit : ComponentBase
             {
                 Type  = r.Type,
                 // Display MB instead of raw byte count in the UI.
-                Value = r.Type == ExclusionRuleType.MaxSizeBytes
+                Value = r.Type == ExclusionRuleType.MaxFileSizeBytes
                     ? (long.TryParse(r.Value, out var b) ? (b / 1_048_576).ToString() : r.Value)
                     : r.Value,
                 Label = r.Label
@@ -597,7 +597,7 @@ public partial class Edit : ComponentBase
             InclusionRules = ws.InclusionRules.Select(r => new InclusionRule
             {
                 Type = r.Type,
-                Value = r.Type == ExclusionRuleType.MaxSizeBytes
+                Value = r.Type == ExclusionRuleType.MaxFileSizeBytes
                     ? (long.TryParse(r.Value, out var b) ? (b / 1_048_576).ToString() : r.Value)
                     : r.Value,
                 Label = r.Label
@@ -648,7 +648,7 @@ public partial class Edit : ComponentBase
                 .Select(r => new InclusionRule
                 {
                     Type = r.Type,
-                    Value = r.Type == ExclusionRuleType.MaxSizeBytes
+                    Value = r.Type == ExclusionRuleType.MaxFileSizeBytes
                         ? (long.TryParse(r.Value, out var m) ? (m * 1_048_576).ToString() : r.Value)
                         : r.Value.Trim(),
                     Label = r.Label
@@ -660,7 +660,7 @@ public partial class Edit : ComponentBase
                 {
                     Type = r.Type,
                     // MaxSizeBytes stores raw bytes internally - convert MB input back.
-                    Value = r.Type == ExclusionRuleType.MaxSizeBytes
+                    Value = r.Type == ExclusionRuleType.MaxFileSizeBytes
                         ? (long.TryParse(r.Value, out var mb) ? (mb * 1_048_576).ToString() : r.Value)
                         : r.Value.Trim(),
                     Label = r.Label
@@ -730,10 +730,10 @@ public partial class Edit : ComponentBase
                 Type = newType,
                 Value = newType switch
                 {
-                    ExclusionRuleType.MaxSizeBytes    => "100",
+                    ExclusionRuleType.MaxFileSizeBytes    => "100",
                     ExclusionRuleType.MediaCategory    => "Photos",
-                    ExclusionRuleType.ModifiedOlderThanDays => "90",
-                    ExclusionRuleType.ModifiedWithinDays => "7",
+                    ExclusionRuleType.FileOlderThanDays => "90",
+                    ExclusionRuleType.FileNewerThanDays => "7",
                     _ => string.Empty
                 }
             };
@@ -767,10 +767,10 @@ public partial class Edit : ComponentBase
                 Type = newType,
                 Value = newType switch
                 {
-                    ExclusionRuleType.MaxSizeBytes    => "100",
+                    ExclusionRuleType.MaxFileSizeBytes    => "100",
                     ExclusionRuleType.MediaCategory   => "Videos",
-                    ExclusionRuleType.ModifiedOlderThanDays => "90",
-                    ExclusionRuleType.ModifiedWithinDays => "7",
+                    ExclusionRuleType.FileOlderThanDays => "90",
+                    ExclusionRuleType.FileNewerThanDays => "7",
                     _ => string.Empty
                 }
             };
@@ -858,7 +858,7 @@ public partial class Edit : ComponentBase
     {
         // The checkbox change event carries a bool, so anything other than true counts as off.
         var checked_ = e.Value is true;
-        _model.ScheduleFrequency = checked_ ? ScheduleFrequency.Daily : ScheduleFrequency.Disabled;
+        _model.ScheduleFrequency = checked_ ? ScheduleFrequency.Daily : ScheduleFrequency.None;
         // Switching on always starts at Daily, which also resets Every and fills an unset time.
         if (checked_) OnFrequencyChanged();
     }
@@ -873,7 +873,7 @@ public partial class Edit : ComponentBase
         // A stored 00:00 is treated as unset, so a deliberate midnight time is replaced by the
         // Settings default whenever the frequency changes. Hours-based schedules skip this because
         // they do not show a time.
-        if (_model.ScheduleFrequency != ScheduleFrequency.EveryXHours
+        if (_model.ScheduleFrequency != ScheduleFrequency.Hourly
             && _model.ScheduleTimeOfDayHour == 0
             && _model.ScheduleTimeOfDayMinute == 0)
         {
@@ -906,7 +906,7 @@ public partial class Edit : ComponentBase
     // Uses the existing BackupSchedule.GetNextFireTime helper.
     private string SchedulePreview()
     {
-        if (_model.ScheduleFrequency == ScheduleFrequency.Disabled) return "-";
+        if (_model.ScheduleFrequency == ScheduleFrequency.None) return "-";
         var sched = new BackupSchedule
         {
             Frequency = _model.ScheduleFrequency,
@@ -930,10 +930,10 @@ public partial class Edit : ComponentBase
 
     private BackupMethod RecommendedMethod() => _model.Profile switch
     {
-        WorkspaceProfile.Photography => BackupMethod.VersionHistory,   // Photography -> Version History (raw archive)
-        WorkspaceProfile.HybridArchive => BackupMethod.VersionHistory,   // Hybrid archive -> Version History
-        WorkspaceProfile.Development => BackupMethod.VersionHistory,   // Developer -> Version History
-        _ => BackupMethod.SmartSync
+        WorkspaceProfile.Photography => BackupMethod.Incremental,   // Photography -> Version History (raw archive)
+        WorkspaceProfile.HybridArchive => BackupMethod.Incremental,   // Hybrid archive -> Version History
+        WorkspaceProfile.Development => BackupMethod.Incremental,   // Developer -> Version History
+        _ => BackupMethod.Mirror
     };
 
     // Called after the Profile dropdown changes. Switches method, debounce,
@@ -952,7 +952,7 @@ public partial class Edit : ComponentBase
             // profile.
             _model.DebounceSeconds = _model.Profile switch
             {
-                WorkspaceProfile.Video => 120,
+                WorkspaceProfile.Videography => 120,
                 WorkspaceProfile.Photography => 15,
                 _ => 30
             };
@@ -961,7 +961,7 @@ public partial class Edit : ComponentBase
         (_model.RetentionMaxVersions, _model.RetentionMaxAgeDays, _model.RetentionNoAgeLimit) =
             _model.Profile switch
             {
-                WorkspaceProfile.Video => (5, 30, false),
+                WorkspaceProfile.Videography => (5, 30, false),
                 WorkspaceProfile.Photography => (30, 90, true),
                 WorkspaceProfile.HybridArchive => (30, 90, true),
                 _ => (10, 90, false)

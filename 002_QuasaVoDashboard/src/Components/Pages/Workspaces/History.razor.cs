@@ -206,7 +206,7 @@ public partial class History : ComponentBase
         BackupRunStatus.Failed => "bg-danger",
         BackupRunStatus.Running => "bg-info",
         BackupRunStatus.Cancelled => "bg-warning text-dark",
-        BackupRunStatus.Queued => "bg-warning text-dark",
+        BackupRunStatus.WaitingForDestination => "bg-warning text-dark",
         BackupRunStatus.Interrupted => "bg-warning text-dark",
         _ => "bg-secondary"
     };
@@ -217,7 +217,7 @@ public partial class History : ComponentBase
         BackupRunStatus.Failed => "Failed",
         BackupRunStatus.Running => "Running",
         BackupRunStatus.Cancelled => "Cancelled",
-        BackupRunStatus.Queued => "Waiting…",
+        BackupRunStatus.WaitingForDestination => "Waiting…",
         BackupRunStatus.Interrupted => "Interrupted",
         _ => "Unknown"
     };

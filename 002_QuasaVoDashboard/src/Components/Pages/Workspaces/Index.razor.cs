@@ -174,14 +174,14 @@ public partial class Index
             parts.Add("On change");
         }
 
-        if (ws.Schedule.Frequency != ScheduleFrequency.Manual)
+        if (ws.Schedule.Frequency != ScheduleFrequency.None)
         {
             var s = ws.Schedule;
             // Weekly day 1 at 09:05 gives "Weekly Mon 09:05", from the first three letters of the
             // DayOfWeek name. Interval 1 gives "Hourly" and 6 gives "Every 6h".
             var part = s.Frequency switch
             {
-                ScheduleFrequency.Interval => s.Every == 1 ? "Hourly" : $"Every {s.Every}h",
+                ScheduleFrequency.Hourly => s.Every == 1 ? "Hourly" : $"Every {s.Every}h",
                 ScheduleFrequency.Daily => $"Daily {s.TimeOfDayHour:D2}:{s.TimeOfDayMinute:D2}",
                 ScheduleFrequency.Weekly => $"Weekly {((DayOfWeek)s.DayOfWeek).ToString()[..3]} {s.TimeOfDayHour:D2}:{s.TimeOfDayMinute:D2}",
                 _ => "",
@@ -200,11 +200,11 @@ public partial class Index
     /// </summary>
     private static string RunStatusClass(BackupRun run) => run.Status switch
     {
-        BackupRunStatus.Success => "bg-success",
-        BackupRunStatus.Failure => "bg-danger",
+        BackupRunStatus.Succeeded => "bg-success",
+        BackupRunStatus.Failed => "bg-danger",
         BackupRunStatus.Running => "bg-info",
         BackupRunStatus.Cancelled => "bg-warning text-dark",
-        BackupRunStatus.Queued => "bg-warning text-dark",
+        BackupRunStatus.WaitingForDestination => "bg-warning text-dark",
         BackupRunStatus.Interrupted => "bg-warning text-dark",
         _ => "bg-secondary",
     };
@@ -214,11 +214,11 @@ public partial class Index
     /// </summary>
     private static string RunStatusLabel(BackupRun run) => run.Status switch
     {
-        BackupRunStatus.Success => "OK",
-        BackupRunStatus.Failure => "Failed",
+        BackupRunStatus.Succeeded => "OK",
+        BackupRunStatus.Failed => "Failed",
         BackupRunStatus.Running => "Running",
         BackupRunStatus.Cancelled => "Cancelled",
-        BackupRunStatus.Queued => "Waiting…",
+        BackupRunStatus.WaitingForDestination => "Waiting…",
         BackupRunStatus.Interrupted => "Interrupted",
         _ => run.Status.ToString(),
     };

@@ -39,7 +39,7 @@ public partial class Restore : ComponentBase
         _workspace = await WorkspaceRepo.GetByIdAsync(Id);
         // Snapshots are loaded only for incremental-copy workspaces; other methods leave the list
         // empty and the page shows a notice.
-        if (_workspace is not null && _workspace.BackupMethod == BackupMethod.IncrementalCopy)
+        if (_workspace is not null && _workspace.BackupMethod == BackupMethod.Incremental)
         {
             var snapshotsRoot  = Path.Combine(_workspace.NasDestinationPath, "_snapshots");
             var snapshotDirs   = await NasClient.ListDirectoriesAsync(snapshotsRoot);
