@@ -7,7 +7,7 @@ public static class QuasaVoPaths
 {
     /// <summary>The app's data folder.</summary>
     public static string DataDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuasaVo");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "QuasaVo");
 
     /// <summary>The saved licence.</summary>
     public static string LicenceFilePath => Path.Combine(DataDirectory, "licence.json");
