@@ -95,7 +95,7 @@ public sealed class BackupEngine : IBackupEngine
 
         // VSS snapshot - create before backup, delete after
         VssShadowSet? vssShadow = null;
-        var effectiveSourceFolders = workspace.SourceFolders;
+        IReadOnlyList<string> effectiveSourceFolders = workspace.SourceFolders;
         // The shadow copy is only tried when there are sources; if it cannot be created, the run
         // goes on against the live folders rather than failing.
         if (workspace.UseVss && workspace.SourceFolders.Count > 0)

@@ -370,7 +370,5 @@ public sealed class WorkspaceWatcher : IDisposable
             fsw.Dispose();
         }
         _fsWatchers.Clear();
-
-        _runLock.Dispose();
     }
 }
