@@ -31,7 +31,6 @@ builder.Host.UseSerilog((_, config) => config
     .WriteTo.Console()
     .WriteTo.File(Path.Combine(QuasaVoPaths.LogsDirectory, "quasavo-.log"), rollingInterval: RollingInterval.Day,
         outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {SourceContext}: {Message:lj}{NewLine}{Exception}"));
-builder.WebHost.UseUrls("http://localhost:5000");
 // Serves wwwroot and the framework's scripts from a build that was not published, in any environment.
 builder.WebHost.UseStaticWebAssets();
 
