@@ -75,10 +75,10 @@ app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 
-// The tray's Exit QuasaVo posts here to stop the host.
-app.MapPost("/api/tray/shutdown", (IHostApplicationLifetime lifetime) =>
+// The tray's Exit QuasaVo posts here to stop the host, once the answer has been sent.
+app.MapPost("/api/tray/shutdown", (HttpContext context, IHostApplicationLifetime lifetime) =>
 {
-    lifetime.StopApplication();
+    context.Response.OnCompleted(() => Task.Run(lifetime.StopApplication));
     return Results.Ok();
 }).DisableAntiforgery();
 

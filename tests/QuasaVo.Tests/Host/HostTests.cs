@@ -6,6 +6,7 @@ using Microsoft.Extensions.Hosting;
 namespace QuasaVo.Tests.Host;
 
 /// <summary>The host as Program.cs builds it, with its own registrations, on a test server.</summary>
+[Collection(nameof(QuasaVo.Tests.Dashboard.DataDirectory))]
 public class HostTests : IClassFixture<WebApplicationFactory<Program>>
 {
     private readonly WebApplicationFactory<Program> _host;
@@ -47,6 +48,6 @@ public class HostTests : IClassFixture<WebApplicationFactory<Program>>
         var response = await host.CreateClient().PostAsync("/api/tray/shutdown", null);
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.True(lifetime.ApplicationStopping.IsCancellationRequested);
+        Assert.True(lifetime.ApplicationStopping.WaitHandle.WaitOne(TimeSpan.FromSeconds(10)));
     }
 }

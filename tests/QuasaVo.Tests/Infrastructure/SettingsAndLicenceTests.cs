@@ -8,6 +8,7 @@ using QuasaVo.Infrastructure.Services;
 
 namespace QuasaVo.Tests.Infrastructure;
 
+[Collection(nameof(QuasaVo.Tests.Dashboard.DataDirectory))]
 public class SettingsAndLicenceTests
 {
     [Fact]

@@ -1,0 +1,43 @@
+using Bunit;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using QuasaVo.Core;
+
+namespace QuasaVo.Tests.Dashboard;
+
+/// <summary>
+/// A bUnit context whose services are the host's own (Program.cs registrations), resolved in one
+/// scope of a started host; bUnit supplies only the browser side (JS interop, navigation).
+/// Each context starts from an empty data folder (no settings, no database).
+/// </summary>
+public sealed class DashboardContext : BunitContext
+{
+    private readonly WebApplicationFactory<Program> _host;
+    private readonly IServiceScope _scope;
+
+    public DashboardContext()
+    {
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(QuasaVoPaths.DataDirectory))
+            Directory.Delete(QuasaVoPaths.DataDirectory, recursive: true);
+        _host = new WebApplicationFactory<Program>();
+        _scope = _host.Services.CreateScope();
+        Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    /// <summary>Resolves a service the way the pages get it.</summary>
+    public T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        _scope.Dispose();
+        _host.Dispose();
+    }
+}
+
+/// <summary>Tests that use the app's one data folder (settings.json, the host's database) run one at a time.</summary>
+[CollectionDefinition(nameof(DataDirectory), DisableParallelization = true)]
+public sealed class DataDirectory;
