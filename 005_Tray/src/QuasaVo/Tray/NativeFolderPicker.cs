@@ -20,7 +20,6 @@ internal static class NativeFolderPicker
         using var dialog = new FolderBrowserDialog
         {
             Description = title,
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true,
             SelectedPath = startPath
         };

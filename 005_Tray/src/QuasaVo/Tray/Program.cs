@@ -20,6 +20,11 @@ internal static class Program
             Environment.Exit(FolderPickerMode.Run(args));
         }
 
+        if (args.Any(a => string.Equals(a, "--resolve-path", StringComparison.OrdinalIgnoreCase)))
+        {
+            Environment.Exit(ResolvePathMode.Run(args));
+        }
+
         // Runs without the single-instance mutex, so it works while a tray instance is running.
         if (args.Any(a => string.Equals(a, "--open-dashboard", StringComparison.OrdinalIgnoreCase)))
         {
@@ -50,7 +55,8 @@ internal static class Program
         }
         catch
         {
-            // Ignore when browser cannot be launched.
+            // Mono cannot shell-open a URL off Windows, xdg-open can; ignore when neither launches a browser.
+            try { System.Diagnostics.Process.Start("xdg-open", DashboardUrl); } catch { }
         }
     }
 }
@@ -94,7 +100,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
         catch
         {
-            // Ignore when browser cannot be launched.
+            // Mono cannot shell-open a URL off Windows, xdg-open can; ignore when neither launches a browser.
+            try { System.Diagnostics.Process.Start("xdg-open", $"{Program.DashboardUrl}/about"); } catch { }
         }
     }
 
