@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Hosting.WindowsServices;
 using QuasaVo.Engine;
 
 namespace QuasaVo.Dashboard.Infrastructure;
@@ -8,10 +9,19 @@ namespace QuasaVo.Dashboard.Infrastructure;
 /// </summary>
 public static class PathResolution
 {
-    /// <summary>The UNC form of a mapped-drive path; any other path comes back trimmed.</summary>
-    public static Task<string> ResolveToUncIfNeededAsync(string path)
+    /// <summary>
+    /// The UNC form of a mapped-drive path; any other path comes back trimmed. A service does not
+    /// see the user's mapped drives, so there the tray's --resolve-path mode resolves the path.
+    /// </summary>
+    public static async Task<string> ResolveToUncIfNeededAsync(string path)
     {
         var trimmed = path.Trim();
-        return Task.FromResult(NetworkPathHelper.TryNormalizeMappedDriveToUnc(trimmed, out var unc) ? unc! : trimmed);
+        if (NetworkPathHelper.TryNormalizeMappedDriveToUnc(trimmed, out var unc))
+            return unc!;
+        if (!WindowsServiceHelpers.IsWindowsService() || !File.Exists(TrayHelper.TrayPath))
+            return trimmed;
+        var (exitCode, resolved) = await TrayHelper.RunAsync("--resolve-path",
+            resultFile => new { Path = trimmed, ResultFile = resultFile });
+        return exitCode == 0 && resolved.Length > 0 ? resolved : trimmed;
     }
 }

@@ -1,16 +1,14 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using QuasaVo.Dashboard.Infrastructure;
 
 namespace QuasaVo.Tests.Tray;
 
 /// <summary>The built net48 tray's helper modes, run under mono off Windows.</summary>
 public class TrayModeTests
 {
-    // bin/<Configuration>/net10.0 of this assembly; the tray builds to 005_Tray/src/bin/<Configuration>/net48.
-    private static readonly string TrayExe = Path.Combine(RepoRoot(new DirectoryInfo(AppContext.BaseDirectory)),
-        "005_Tray", "src", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48", "QuasaVo.Tray.exe");
-
-    private static string RepoRoot(DirectoryInfo dir) => File.Exists(Path.Combine(dir.FullName, "QuasaVo.sln")) ? dir.FullName : RepoRoot(dir.Parent!);
+    // The host's build leaves the tray beside its executable, and so in this assembly's folder too.
+    private static readonly string TrayExe = TrayHelper.TrayPath;
 
     private static int RunTray(params string[] args)
     {
@@ -56,5 +54,31 @@ public class TrayModeTests
         var file = request is null ? Path.Combine(TestEnvironment.NewFolder(), "missing.json") : WriteRequest(request);
 
         Assert.Equal(2, RunTray(mode, "--request", file));
+    }
+
+    [Fact]
+    public async Task Host_picker_returns_the_chosen_folder_and_null_on_cancel()
+    {
+        Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "The dialog needs an X display: run under Xvfb (see .ci/run).");
+        var folder = TestEnvironment.NewFolder();
+        var picker = new TrayFolderPicker();
+
+        Assert.True(picker.IsAvailable);
+        Assert.Equal(folder, await PickPressingAsync(picker, folder, "Return"));
+        Assert.Null(await PickPressingAsync(picker, folder, "Escape"));
+    }
+
+    /// <summary>Opens the picker and presses <paramref name="key"/> in its dialog, as a user would.</summary>
+    private static async Task<string?> PickPressingAsync(TrayFolderPicker picker, string folder, string key)
+    {
+        var title = "Pick " + Guid.NewGuid().ToString("N");
+        var pick = picker.PickAsync(title, folder);
+        for (var i = 0; i < 150 && !pick.IsCompleted; i++)
+        {
+            await Task.Delay(200);
+            using var xdotool = Process.Start(new ProcessStartInfo("xdotool", ["search", "--name", title, "key", key]) { RedirectStandardError = true })!;
+            await xdotool.WaitForExitAsync();
+        }
+        return await pick;
     }
 }
