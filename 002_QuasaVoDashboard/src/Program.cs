@@ -57,6 +57,7 @@ builder.Services.AddHostedService<EngineHostedService>();
 builder.Services.AddSingleton<DowngradeService>();
 builder.Services.AddSingleton<IFolderPicker, TrayFolderPicker>();
 builder.Services.AddHostedService<SleepPreventionService>();
+builder.Services.AddHostedService<EmailNotificationService>();
 #if WINDOWS
 builder.Services.AddHostedService<NotificationService>();
 #endif

@@ -1,9 +1,11 @@
 using QuasaVo.Core.Abstractions;
 using QuasaVo.Infrastructure.Data;
+using QuasaVo.Infrastructure.Email;
 using QuasaVo.Infrastructure.NasClient;
 using QuasaVo.Infrastructure.Repositories;
 using QuasaVo.Infrastructure.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -34,7 +36,10 @@ public static class InfrastructureServiceExtensions
         services.AddSingleton<IUpdateService>(sp => new UpdateService(
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("UpdateCheck"),
             sp.GetRequiredService<IAppSettingsService>(),
-            sp.GetRequiredService<ILogger<UpdateService>>()));
+            sp.GetRequiredService<ILogger<UpdateService>>(),
+            sp.GetRequiredService<IConfiguration>()["Update:VersionUrl"] ?? UpdateService.DefaultVersionUrl));
+
+        services.AddSingleton<IEmailService, SmtpEmailService>();
 
         return services;
     }

@@ -14,8 +14,10 @@ namespace QuasaVo.Infrastructure.Services;
 /// </summary>
 public sealed class UpdateService : IUpdateService
 {
-    private const string VersionUrl = "https://downloads.example/version.json";
+    /// <summary>The version manifest's address when no Update:VersionUrl setting is given.</summary>
+    public const string DefaultVersionUrl = "https://downloads.example/version.json";
 
+    private readonly string _versionUrl;
     private readonly HttpClient _http;
     private readonly IAppSettingsService _appSettings;
     private readonly ILogger<UpdateService> _logger;
@@ -46,8 +48,10 @@ public sealed class UpdateService : IUpdateService
     public UpdateService(
         HttpClient http,
         IAppSettingsService appSettings,
-        ILogger<UpdateService> logger)
+        ILogger<UpdateService> logger,
+        string versionUrl)
     {
+        _versionUrl  = versionUrl;
         _http        = http;
         _appSettings = appSettings;
         _logger      = logger;
@@ -60,8 +64,8 @@ public sealed class UpdateService : IUpdateService
         if (Interlocked.CompareExchange(ref _checkInFlight, 1, 0) != 0) return;
         try
         {
-            _logger.LogDebug("Checking for updates at {Url}", VersionUrl);
-            var json = await _http.GetStringAsync(VersionUrl, ct);
+            _logger.LogDebug("Checking for updates at {Url}", _versionUrl);
+            var json = await _http.GetStringAsync(_versionUrl, ct);
             var info = JsonSerializer.Deserialize<UpdateInfo>(json, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
@@ -148,7 +152,9 @@ public sealed class UpdateService : IUpdateService
         if (_latestVersion is null) return;
 
         _appSettings.Current.DismissedUpdateVersion = _latestVersion;
-        _appSettings.SaveAsync(_appSettings.Current).GetAwaiter().GetResult();
+        // Saved off the caller's context: the dashboard calls this on its renderer's context, where
+        // waiting for a save whose continuation is posted back there would deadlock.
+        Task.Run(() => _appSettings.SaveAsync(_appSettings.Current)).GetAwaiter().GetResult();
         _logger.LogInformation("Update v{Version} dismissed by user", _latestVersion);
     }
 }
