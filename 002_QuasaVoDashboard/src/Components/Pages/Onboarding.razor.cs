@@ -376,13 +376,15 @@ public partial class Onboarding : ComponentBase
     }
 
     /// <summary>
-    /// This reaches step 5 without saving a workspace or setting OnboardingCompleted.
+    /// This reaches step 5 without saving a workspace or setting OnboardingCompleted. It records
+    /// OnboardingSkipped, so "Start backing up" does not lead back into the wizard.
     /// </summary>
-    private Task SkipTutorialAsync()
+    private async Task SkipTutorialAsync()
     {
         _postLicenceUrl = "/";
+        AppSettingsSvc.Current.OnboardingSkipped = true;
+        await AppSettingsSvc.SaveAsync(AppSettingsSvc.Current);
         _step = 5;
-        return Task.CompletedTask;
     }
 
     private async Task DoItLater()
