@@ -24,6 +24,9 @@ public sealed class DashboardContext : BunitContext
         _host = new WebApplicationFactory<Program>();
         _scope = _host.Services.CreateScope();
         Services.AddFallbackServiceProvider(_scope.ServiceProvider);
+        // A scope a page creates itself (IServiceScopeFactory) falls back to the host's services too.
+        var hostScopes = _scope.ServiceProvider.GetRequiredService<IServiceScopeFactory>();
+        Services.UseServiceProviderFactory(services => new HostScopes(services.BuildServiceProvider(), hostScopes));
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
 
@@ -35,6 +38,31 @@ public sealed class DashboardContext : BunitContext
         base.Dispose(disposing);
         _scope.Dispose();
         _host.Dispose();
+    }
+}
+
+/// <summary>
+/// bUnit's own services as a provider and its scopes. A scope made from a scope, as a page makes one with
+/// IServiceScopeFactory, also reaches a scope of the host, where the repositories are.
+/// </summary>
+internal sealed class HostScopes(IServiceProvider services, IServiceScopeFactory hostScopes, IServiceScope? scope = null, IServiceScope? hostScope = null)
+    : IServiceProvider, IServiceScopeFactory, IServiceScope
+{
+    public IServiceProvider ServiceProvider => this;
+
+    public object? GetService(Type serviceType) => serviceType == typeof(IServiceScopeFactory)
+        ? this : services.GetService(serviceType) ?? hostScope?.ServiceProvider.GetService(serviceType);
+
+    public IServiceScope CreateScope()
+    {
+        var inner = services.CreateScope();
+        return new HostScopes(inner.ServiceProvider, hostScopes, inner, scope is null ? null : hostScopes.CreateScope());
+    }
+
+    public void Dispose()
+    {
+        hostScope?.Dispose();
+        (scope ?? services as IDisposable)?.Dispose();
     }
 }
 
