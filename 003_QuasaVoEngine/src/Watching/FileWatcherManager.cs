@@ -11,8 +11,8 @@ public sealed class FileWatcherManager : IFileWatcherManager, QuasaVo.Core.Abstr
     private readonly Microsoft.Extensions.Logging.ILoggerFactory _loggerFactory;
     private readonly System.Collections.Concurrent.ConcurrentDictionary<System.Guid, WorkspaceWatcher> _watchers = new();
     // Tracks direct runs that are currently in flight so we can prevent spawning a second
-    // concurrent run for the same workspace.
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<System.Guid, byte> _directRunsInFlight = new();
+    // concurrent run for the same workspace, and so Cancel, Pause and Resume reach one.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<System.Guid, (System.Threading.CancellationTokenSource Cts, QuasaVo.Engine.Repositories.PauseTokenSource Pause)> _directRunsInFlight = new();
     private bool _disposed;
     public FileWatcherManager(System.IServiceProvider services, Microsoft.Extensions.Logging.ILogger<FileWatcherManager> logger, Microsoft.Extensions.Logging.ILoggerFactory loggerFactory)
     {
@@ -136,6 +136,8 @@ select w.WorkspaceId).ToHashSet();
         {
             await watcher.PauseAsync();
         }
+        else if (_directRunsInFlight.TryGetValue(workspaceId, out var direct))
+            await direct.Pause.PauseAsync();
     }
     public System.Threading.Tasks.Task ResumeRunAsync(System.Guid workspaceId)
     {
@@ -143,6 +145,8 @@ select w.WorkspaceId).ToHashSet();
         {
             watcher.ResumeRun();
         }
+        else if (_directRunsInFlight.TryGetValue(workspaceId, out var direct))
+            direct.Pause.Resume();
         return System.Threading.Tasks.Task.CompletedTask;
     }
     public IReadOnlySet<System.Guid> GetPausedWorkspaceIds()
@@ -175,7 +179,9 @@ select w.WorkspaceId).ToHashSet();
         // afterwards; the same check is repeated inside the limiter wait loop.
         if (_disposed) return;
         // Guard against spawning a second concurrent run for the same workspace.
-        if (!_directRunsInFlight.TryAdd(workspaceId, 0))
+        using var cts = new System.Threading.CancellationTokenSource();
+        using var pause = new QuasaVo.Engine.Repositories.PauseTokenSource();
+        if (!_directRunsInFlight.TryAdd(workspaceId, (cts, pause)))
         {
             Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(_logger, "RunDirect: a run for workspace {Id} is already in progress - skipping duplicate trigger", new object[] { workspaceId });
             return;
@@ -203,9 +209,9 @@ select w.WorkspaceId).ToHashSet();
                     {
                         Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "RunDirect: starting backup for '{Name}' ({Id})", new object[] { workspace.Name, workspaceId });
                         var engine = scope.ServiceProvider.GetRequiredService<IBackupEngine>();
-                        // CancellationToken.None means CancelRunAsync and DrainAsync cannot stop a
-                        // direct run: both only reach runs owned by a watcher.
-                        await engine.RunAsync(workspace, System.Threading.CancellationToken.None);
+                        // CancelRunAsync, PauseRunAsync and ResumeRunAsync reach a direct run
+                        // through these sources; DrainAsync only reaches runs owned by a watcher.
+                        await engine.RunAsync(workspace, cts.Token, pause.WaitIfPausedAsync);
                     }
                     catch (System.Exception ex)
                     {
@@ -222,7 +228,7 @@ select w.WorkspaceId).ToHashSet();
         }
         finally
         {
-            byte _;
+            (System.Threading.CancellationTokenSource, QuasaVo.Engine.Repositories.PauseTokenSource) _;
             // This removal sits in the outer finally, so the in-flight mark is cleared on every
             // exit path: a missing workspace, an early return during disposal, or an engine
             // failure. Otherwise later triggers for this workspace would be skipped forever.
@@ -239,6 +245,12 @@ select w.WorkspaceId).ToHashSet();
             // yet, the database record may still say Running, and the block below clears it.
             hasActiveRun = watcher.IsRunning;
             await watcher.CancelRunAsync();
+        }
+        else if (_directRunsInFlight.TryGetValue(workspaceId, out var direct))
+        {
+            // A direct run (a workspace with no watcher, such as a disabled one) ends Cancelled.
+            hasActiveRun = true;
+            direct.Cts.Cancel();
         }
         else
         {

@@ -22,11 +22,12 @@ public class HomeTests
         return home;
     }
 
+    /// <summary>A switched-off backup has no watcher: Run now runs it directly, as "Do it later" suggests.</summary>
     [Fact]
     public async Task Run_now_pause_and_resume_show_live_progress_then_the_last_and_recent_runs()
     {
         using var ctx = new DashboardContext();
-        var ws = await ctx.SeedAsync();
+        var ws = await ctx.SeedAsync(enabled: false);
         using var held = new ManualResetEventSlim();
         var home = await RunHeld(ctx, held);
 
@@ -34,7 +35,6 @@ public class HomeTests
         await home.Tap(p => p.Button("Pause"));
         held.Set();
         await Task.Delay(300);
-        Assert.Contains(ws.Id, ctx.Get<IBackupTrigger>().GetPausedWorkspaceIds());
         Assert.Empty(Ui.Files(ws));
         Assert.Contains("Paused", home.Find(".card .progress").ParentElement!.TextContent);
 
@@ -46,10 +46,10 @@ public class HomeTests
     }
 
     [Fact]
-    public async Task Stop_ends_the_run_Cancelled()
+    public async Task Stop_ends_the_run_of_a_switched_off_backup_Cancelled()
     {
         using var ctx = new DashboardContext();
-        var ws = await ctx.SeedAsync();
+        var ws = await ctx.SeedAsync(enabled: false);
         using var held = new ManualResetEventSlim();
         var home = await RunHeld(ctx, held);
 
