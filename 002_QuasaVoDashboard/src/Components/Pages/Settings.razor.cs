@@ -868,6 +868,14 @@ public class Settings : ComponentBase
                 // skipped instead.
                 if (nameExists) { skipped++; continue; }
 
+                // Below Personal only one workspace may exist, the limit the Edit page applies.
+                if (!Licence.IsAtLeast(LicenceTier.Personal) && (await WorkspaceRepo.GetAllAsync()).Count >= 1)
+                {
+                    _importSuccess = false;
+                    _importMessage = $"Imported {imported} workspace(s). The Free plan allows one backup - upgrade to Personal to import more.";
+                    return;
+                }
+
                 // A failed parse, including a null or missing name, leaves the enum's zero value.
                 // Enum.TryParse is case-sensitive here and also accepts numeric text such as "2",
                 // even when no member has that value.
