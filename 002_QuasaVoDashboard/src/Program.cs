@@ -28,6 +28,9 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 builder.Host.UseWindowsService(o => o.ServiceName = "QuasaVo");
 builder.Host.UseSerilog((_, config) => config
     .MinimumLevel.Information()
+    // The Logs page shows QuasaVo's own lines; the framework's per-request lines would bury them.
+    .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Warning)
+    .MinimumLevel.Override("Microsoft.Hosting.Lifetime", Serilog.Events.LogEventLevel.Information)
     .WriteTo.Console()
     .WriteTo.File(Path.Combine(QuasaVoPaths.LogsDirectory, "quasavo-.log"), rollingInterval: RollingInterval.Day,
         outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {SourceContext}: {Message:lj}{NewLine}{Exception}"));
