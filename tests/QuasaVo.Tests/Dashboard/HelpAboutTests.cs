@@ -51,12 +51,16 @@ public class HelpAboutTests
     public void Upgrade_button_opens_the_pricing_page_through_xdg_open()
     {
         using var ctx = new DashboardContext();
-        // xdg-open's browser: no desktop handler for https in this config folder, so it runs $BROWSER.
-        File.WriteAllText(Path.Combine(TestEnvironment.Root, "mimeapps.list"), "[Default Applications]\nx-scheme-handler/https=none.desktop\n");
-        var opened = Path.Combine(TestEnvironment.NewFolder(), "opened.txt");
-        var browser = Path.Combine(TestEnvironment.NewFolder(), "browser.sh");
+        var dir = TestEnvironment.NewFolder();
+        var opened = Path.Combine(dir, "opened.txt");
+        var browser = Path.Combine(dir, "browser.sh");
         File.WriteAllText(browser, $"#!/bin/sh\necho \"$1\" > {opened}\n");
         File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // xdg-open's default browser: this desktop entry when there is a display, $BROWSER when there is none.
+        Directory.CreateDirectory(Path.Combine(dir, "applications"));
+        File.WriteAllText(Path.Combine(dir, "applications", "test-browser.desktop"), $"[Desktop Entry]\nType=Application\nName=Test\nExec={browser} %u\n");
+        File.WriteAllText(Path.Combine(TestEnvironment.Root, "mimeapps.list"), "[Default Applications]\nx-scheme-handler/https=test-browser.desktop\n");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         Environment.SetEnvironmentVariable("BROWSER", browser);
         var prompt = ctx.Render<UpgradePrompt>(p => p.Add(x => x.RequiredTier, LicenceTier.Pro).Add(x => x.Benefit, "Email alerts"));
 
