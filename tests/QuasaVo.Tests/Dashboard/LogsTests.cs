@@ -1,7 +1,5 @@
 using Bunit;
-using Microsoft.Extensions.DependencyInjection;
 using QuasaVo.Core;
-using QuasaVo.Core.Abstractions;
 using QuasaVo.Dashboard.Components.Pages;
 
 namespace QuasaVo.Tests.Dashboard;
@@ -9,18 +7,11 @@ namespace QuasaVo.Tests.Dashboard;
 [Collection(nameof(DataDirectory))]
 public class LogsTests
 {
-    private static IRenderedComponent<Logs> Render(DashboardContext ctx)
-    {
-        // The page reads workspace names in a scope of its own; bUnit's scopes do not fall back to the host's services.
-        ctx.Services.AddSingleton(ctx.Get<IWorkspaceRepository>());
-        return ctx.Render<Logs>();
-    }
-
     [Fact]
     public void Todays_file_shows_the_hosts_lines()
     {
         using var ctx = new DashboardContext();
-        var page = Render(ctx);
+        var page = ctx.Render<Logs>();
 
         page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll("pre span")));
         Assert.EndsWith("(today)", page.Find("option[selected]").TextContent);
@@ -37,7 +28,7 @@ public class LogsTests
             "2020-01-01 09:00:00.000 +00:00 [INF] Backup started for Photos",
             "2020-01-01 09:00:05.000 +00:00 [WRN] Destination slow for Photos",
             "2020-01-01 09:00:09.000 +00:00 [ERR] Backup failed for Archive"]);
-        var page = Render(ctx);
+        var page = ctx.Render<Logs>();
         string[] Lines() => page.FindAll("pre span").Select(s => s.TextContent[31..]).ToArray();
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("option").Count));
 
