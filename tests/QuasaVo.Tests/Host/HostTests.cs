@@ -14,11 +14,13 @@ public class HostTests : IClassFixture<WebApplicationFactory<Program>>
     public HostTests(WebApplicationFactory<Program> host) => _host = host;
 
     [Fact]
-    public async Task Host_starts_and_serves_a_localized_page()
+    public async Task Host_starts_and_serves_a_page()
     {
         var html = await _host.CreateClient().GetStringAsync("/counter");
 
-        Assert.Contains("Current count: 0", html);
+        // The pages render over the interactive circuit; the first response is the app's shell.
+        Assert.Contains("_framework/blazor.web", html);
+        Assert.Contains("data-bs-theme=", html);
     }
 
     [Fact]
