@@ -6,12 +6,8 @@ window.setTheme = function (theme) {
     document.documentElement.setAttribute("data-bs-theme", dark ? "dark" : "light");
 };
 
-// App.razor renders the stored theme, "system" included: resolve it on load and after each enhanced navigation.
-const applyRenderedTheme = () => window.setTheme(document.documentElement.getAttribute("data-bs-theme"));
-document.addEventListener("DOMContentLoaded", () => {
-    applyRenderedTheme();
-    Blazor.addEventListener("enhancedload", applyRenderedTheme);
-});
+// App.razor renders the stored theme, "system" included, for the first paint: resolve it on load.
+document.addEventListener("DOMContentLoaded", () => window.setTheme(document.documentElement.getAttribute("data-bs-theme")));
 
 // Saves text as a file download (workspace export, diagnostic report).
 window.downloadTextFile = function (fileName, mimeType, text) {
