@@ -28,6 +28,8 @@ public sealed class NasLocalClient : INasClient
         // other handles off it while it is partly written.
         await using var dst = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
         await src.CopyToAsync(dst, ct);
+        // Closed first: its last buffered write would otherwise move the time set below.
+        await dst.DisposeAsync();
         // Preserve LastWriteTimeUtc
         var srcLastWrite = File.GetLastWriteTimeUtc(sourcePath);
         // Copies the source's modified time to the copy so a later comparison through

@@ -167,11 +167,12 @@ public partial class History : ComponentBase
         try
         {
             var all = await NasClient.ListDirectoriesAsync(snapsRoot);
-            folders = all.ToList();
+            folders = all.OrderBy(f => f, StringComparer.Ordinal).ToList();
         }
         catch { return null; }
 
-        var runStart = run.StartedAt;
+        // Folder names keep whole seconds, so the start is cut to its second.
+        var runStart = run.StartedAt.AddTicks(-(run.StartedAt.Ticks % TimeSpan.TicksPerSecond));
         // Without a completion time the window is an hour from the start, and two minutes of slack
         // are added either way. A run from 10:00 to 10:05 accepts folders stamped 10:00:00 to
         // 10:07:00.
@@ -180,8 +181,7 @@ public partial class History : ComponentBase
         foreach (var folder in folders)
         {
             var name = IOPath.GetFileName(folder);
-            // Folder names are read as UTC, and the first folder inside the window wins, in
-            // listing order.
+            // Folder names are read as UTC, and the oldest folder inside the window wins.
             if (DateTimeOffset.TryParseExact(name, "yyyyMMdd_HHmmss",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal, out var folderDate) &&
