@@ -4,6 +4,7 @@ using QuasaVo.Core.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 
 namespace QuasaVo.Dashboard.Components.Pages.Workspaces;
@@ -20,6 +21,7 @@ public class MoveStorage : ComponentBase
     [Inject] private IFolderPicker FolderPicker { get; set; } = null!;
     [Inject] private INasClient NasClient { get; set; } = null!;
     [Inject] private IWorkspaceRepository WorkspaceRepo { get; set; } = null!;
+    [Inject] private IServiceScopeFactory ScopeFactory { get; set; } = null!;
 
     private Workspace? _workspace;
     /// <summary>
@@ -358,9 +360,11 @@ public class MoveStorage : ComponentBase
                 _filesDone++;
             }
 
-            // Persist new path
+            // Persist new path, through a scope of its own as Edit saves: the circuit's context may
+            // still track an earlier copy of this workspace.
             _workspace.NasDestinationPath = newPath;
-            await WorkspaceRepo.UpdateAsync(_workspace);
+            await using (var scope = ScopeFactory.CreateAsyncScope())
+                await scope.ServiceProvider.GetRequiredService<IWorkspaceRepository>().UpdateAsync(_workspace);
 
             // Delete old folder
             try

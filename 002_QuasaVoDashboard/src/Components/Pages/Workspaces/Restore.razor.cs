@@ -285,7 +285,7 @@ public partial class Restore : ComponentBase
         var name = Path.GetFileName(snapshotPath);
         // Accept both: "20260314_201500" and "20260314_201500_01"
         if (name.Length >= 15 && DateTime.TryParseExact(
-                name[..15], "yyyyMMdd_HHmmss", null, System.Globalization.DateTimeStyles.None, out var dt))
+                name[..15], "yyyyMMdd_HHmmss", null, System.Globalization.DateTimeStyles.AssumeUniversal, out var dt))
             return dt.ToString("ddd d MMM yyyy, HH:mm:ss");
         // A name that doesn't parse is shown unchanged.
         return name;
@@ -296,10 +296,9 @@ public partial class Restore : ComponentBase
     {
         var name = Path.GetFileName(snapshotPath);
         if (name.Length >= 15 && DateTime.TryParseExact(
-                name[..15], "yyyyMMdd_HHmmss", null, System.Globalization.DateTimeStyles.None, out var dt))
+                name[..15], "yyyyMMdd_HHmmss", null, System.Globalization.DateTimeStyles.AssumeUniversal, out var dt))
         {
-            // The parsed time has no zone, so ToUniversalTime treats the folder name as server
-            // local time.
+            // The engine names snapshots in UTC; the parsed time is that moment in local time.
             var diff = DateTime.UtcNow - dt.ToUniversalTime();
             if (diff.TotalMinutes < 60) return $"{(int)diff.TotalMinutes}m ago";
             if (diff.TotalHours   < 24) return $"{(int)diff.TotalHours}h ago";
