@@ -1,0 +1,170 @@
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using QuasaVo.Core.Abstractions;
+using QuasaVo.Core.Models;
+using QuasaVo.Dashboard.Components.Pages.Workspaces;
+
+namespace QuasaVo.Tests.Dashboard;
+
+[Collection(nameof(DataDirectory))]
+public class EditTests
+{
+    /// <summary>Save writes through a scope the page makes itself; such a scope gets the host's repository.</summary>
+    internal static DashboardContext NewContext()
+    {
+        var ctx = new DashboardContext();
+        ctx.Services.AddScoped(_ => ctx.Get<IServiceScopeFactory>().CreateScope().ServiceProvider.GetRequiredService<IWorkspaceRepository>());
+        return ctx;
+    }
+
+    private static IElement Button(IRenderedComponent<Edit> page, string text) =>
+        page.FindAll("button").First(b => b.TextContent.Trim() == text);
+
+    private static IElement Select(IRenderedComponent<Edit> page, string option, int nth = 0) =>
+        page.FindAll("select").Where(s => s.TextContent.Contains(option)).ElementAt(nth);
+
+    private static async Task<Workspace> SeedAsync(DashboardContext ctx, string name, Action<Workspace>? change = null)
+    {
+        var ws = new Workspace { Name = name, SourceFolders = [TestEnvironment.NewFolder(), TestEnvironment.NewFolder()],
+            NasDestinationPath = TestEnvironment.NewFolder() };
+        change?.Invoke(ws);
+        await ctx.Get<IWorkspaceRepository>().AddAsync(ws);
+        return ws;
+    }
+
+    private static IRenderedComponent<Edit> RenderEdit(DashboardContext ctx, Guid id)
+    {
+        var page = ctx.Render<Edit>(p => p.Add(e => e.Id, id));
+        page.WaitForAssertion(() => Assert.Contains("Save changes", page.Markup));
+        return page;
+    }
+
+    [Fact]
+    public async Task Create_saves_sources_destination_method_schedule_retention_and_rules()
+    {
+        using var ctx = NewContext();
+        string src1 = TestEnvironment.NewFolder(), src2 = TestEnvironment.NewFolder(), dest = TestEnvironment.NewFolder();
+        var page = ctx.Render<Edit>();
+
+        page.Find("input[placeholder='e.g. Client photos']").Change("Docs");
+        page.FindAll(".card.h-100")[1].Click();                       // Version History (Incremental)
+        Button(page, "+ Add folder").Click();
+        Button(page, "+ Add folder").Click();
+        page.FindAll("input.font-monospace")[0].Change(src1);
+        page.FindAll("input.font-monospace")[1].Change(src2);
+        page.FindAll("input.font-monospace")[2].Change(dest);
+        page.Find("#triggerSchedule").Change(true);
+        Select(page, "Hourly").Change("Weekly");
+        Select(page, "Monday").Change("3");
+        page.Find("input[type=time]").Change("21:30:00");
+        page.Find("input[type=number][min='0']").Change("5");
+        Button(page, "Add inclusion rule").Click();
+        Button(page, "Add exclusion rule").Click();
+        Select(page, "Folder name", 0).Change("FileExtension");
+        Select(page, "Folder name", 1).Change("FolderName");
+        page.Find("input[placeholder^='.tmp']").Change(".txt");
+        page.Find("input[placeholder^='node_modules']").Change("cache");
+        await page.Find("form").SubmitAsync();
+
+        Assert.EndsWith("/workspaces", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        var ws = Assert.Single(await ctx.Get<IWorkspaceRepository>().GetAllAsync());
+        Assert.Equal(("Docs", BackupMethod.Incremental, dest), (ws.Name, ws.BackupMethod, ws.NasDestinationPath));
+        Assert.Equal([src1, src2], ws.SourceFolders);
+        Assert.Equal((ScheduleFrequency.Weekly, 3, 21, 30), (ws.Schedule.Frequency, ws.Schedule.DayOfWeek, ws.Schedule.TimeOfDayHour, ws.Schedule.TimeOfDayMinute));
+        Assert.Equal(5, ws.RetentionPolicy.MaxVersions);
+        Assert.Equal((ExclusionRuleType.FileExtension, ".txt"), (ws.InclusionRules.Single().Type, ws.InclusionRules.Single().Value));
+        Assert.Equal((ExclusionRuleType.FolderName, "cache"), (ws.ExclusionRules.Single().Type, ws.ExclusionRules.Single().Value));
+    }
+
+    [Fact]
+    public async Task Edit_saves_the_changed_fields_of_a_workspace()
+    {
+        using var ctx = NewContext();
+        var seeded = await SeedAsync(ctx, "Docs", w => w.BackupMethod = BackupMethod.Incremental);
+        var page = RenderEdit(ctx, seeded.Id);
+
+        page.Find("input[placeholder='e.g. Client photos']").Change("Docs edited");
+        page.FindAll(".input-group")[1].QuerySelector("button.btn-outline-danger")!.Click();
+        page.Find("input[type=number][min='5']").Change("45");
+        page.Find("#noAgeLimitToggle").Change(true);
+        page.Find("#vssToggle").Change(true);
+        await page.Find("form").SubmitAsync();
+
+        var ws = Assert.Single(await ctx.Get<IWorkspaceRepository>().GetAllAsync());
+        Assert.Equal(("Docs edited", 45, true, (int?)null), (ws.Name, ws.DebounceSeconds, ws.UseVss, ws.RetentionPolicy.MaxAgeDays));
+        Assert.Equal([seeded.SourceFolders[0]], ws.SourceFolders);
+    }
+
+    [Fact]
+    public async Task Free_tier_allows_one_workspace_and_hides_paid_rules_and_presets()
+    {
+        using var ctx = NewContext();
+        var seeded = await SeedAsync(ctx, "Docs");
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+
+        ctx.Render<Edit>();
+        Assert.EndsWith("/workspaces", nav.Uri);
+
+        var copy = ctx.Render<Edit>(p => p.Add(e => e.SourceId, seeded.Id));
+        copy.WaitForAssertion(() => Assert.Contains("Create copy", copy.Markup));
+        copy.FindAll("input.font-monospace").Last().Change(TestEnvironment.NewFolder());
+        Button(copy, "Add exclusion rule").Click();
+        Assert.DoesNotContain(ExclusionRuleType.GlobPattern.ToString(), copy.Markup);
+        Assert.DoesNotContain("Quick presets", copy.Markup);
+        await copy.Find("form").SubmitAsync();
+
+        Assert.Contains("Back up as many folders as you need", copy.Markup);
+        Assert.Single(await ctx.Get<IWorkspaceRepository>().GetAllAsync());
+    }
+
+    [Fact]
+    public async Task A_name_another_workspace_has_is_refused()
+    {
+        using var ctx = NewContext();
+        await SeedAsync(ctx, "Docs");
+        var other = await SeedAsync(ctx, "Other");   // two workspaces, as a downgraded Free user has
+        var page = RenderEdit(ctx, other.Id);
+
+        page.Find("input[placeholder='e.g. Client photos']").Change("DOCS");
+        await page.Find("form").SubmitAsync();
+
+        Assert.Contains("A backup named \"DOCS\" already exists", page.Markup);
+        Assert.Equal(["Docs", "Other"], (await ctx.Get<IWorkspaceRepository>().GetAllAsync()).Select(w => w.Name));
+    }
+
+    [Theory]
+    [InlineData("Keep content at destination")]
+    [InlineData("Move content elsewhere")]
+    [InlineData("Delete content at destination")]
+    public async Task A_non_empty_destination_is_kept_moved_or_emptied_before_saving(string choice)
+    {
+        using var ctx = NewContext();
+        var seeded = await SeedAsync(ctx, "Docs");
+        string full = TestEnvironment.NewFolder(), elsewhere = Path.Combine(TestEnvironment.NewFolder(), "old");
+        File.WriteAllText(Path.Combine(full, "old.txt"), "old");
+        var page = RenderEdit(ctx, seeded.Id);
+
+        page.FindAll("input.font-monospace").Last().Change(full);
+        await page.Find("form").SubmitAsync();
+        Assert.Contains("This backup destination already has files in it.", page.Markup);
+        Button(page, choice).Click();
+        if (choice.StartsWith("Move"))
+        {
+            page.Find("input[placeholder*='OldFiles']").Input(elsewhere);
+            Button(page, "Move and save").Click();
+        }
+        else if (choice.StartsWith("Delete"))
+            Button(page, "Yes, delete permanently").Click();
+
+        // Keep saves without awaiting, so nothing renders once it is done: the address is polled.
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        for (var i = 0; i < 100 && !nav.Uri.EndsWith("/workspaces"); i++) await Task.Delay(100);
+        Assert.EndsWith("/workspaces", nav.Uri);
+        var ws = Assert.Single(await ctx.Get<IWorkspaceRepository>().GetAllAsync());
+        Assert.Equal((full, choice.StartsWith("Keep")), (ws.NasDestinationPath, ws.MirrorPreserveExtraAtDest));
+        Assert.Equal(choice.StartsWith("Keep"), File.Exists(Path.Combine(full, "old.txt")));
+        Assert.Equal(choice.StartsWith("Move"), File.Exists(Path.Combine(elsewhere, "old.txt")));
+    }
+}

@@ -1,0 +1,82 @@
+using Bunit;
+using QuasaVo.Core.Abstractions;
+using QuasaVo.Core.Models;
+using QuasaVo.Dashboard.Components.Pages.Workspaces;
+
+namespace QuasaVo.Tests.Dashboard;
+
+[Collection(nameof(DataDirectory))]
+public class HistoryRestoreTests
+{
+    /// <summary>An incremental workspace backed up twice, notes.txt changed in between; files last written an hour ago.</summary>
+    private static async Task<(Workspace Ws, string[] Snapshots)> TwoRunsAsync(DashboardContext ctx)
+    {
+        var ws = new Workspace { Name = "Docs", BackupMethod = BackupMethod.Incremental,
+            SourceFolders = [TestEnvironment.NewFolder()], NasDestinationPath = TestEnvironment.NewFolder() };
+        await ctx.Get<IWorkspaceRepository>().AddAsync(ws);
+        Write(ws, "notes.txt", "v1");
+        Write(ws, "red.png", "png");
+        await ctx.Get<IBackupEngine>().RunAsync(ws);
+        await Task.Delay(1100);   // snapshot folders are named to the second
+        Write(ws, "notes.txt", "v2 longer");
+        await ctx.Get<IBackupEngine>().RunAsync(ws);
+        return (ws, Directory.GetDirectories(Path.Combine(ws.NasDestinationPath, "_snapshots")).Order().ToArray());
+    }
+
+    private static void Write(Workspace ws, string name, string text)
+    {
+        var path = Path.Combine(ws.SourceFolders[0], name);
+        File.WriteAllText(path, text);
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-1));
+    }
+
+    private static void ClickRow<T>(IRenderedComponent<T> page, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
+        page.FindAll("tr").Last(r => r.TextContent.Contains(text)).Click();
+
+    [Fact]
+    public async Task History_shows_runs_with_file_details_filters_and_previews()
+    {
+        using var ctx = new DashboardContext();
+        var (ws, snapshots) = await TwoRunsAsync(ctx);
+        var page = ctx.Render<History>(p => p.Add(h => h.Id, ws.Id));
+        page.WaitForAssertion(() => Assert.Contains("Showing the last 2 runs.", page.Markup));
+
+        var runs = page.FindAll("tbody > tr").Where(r => r.TextContent.Contains("Succeeded")).ToList();
+        Assert.Equal([("1", "1"), ("2", "0")], runs.Select(r => (r.Children[4].TextContent, r.Children[5].TextContent)));
+        runs[1].Click();                                     // the first run
+        ClickRow(page, "notes.txt");
+        page.WaitForAssertion(() => Assert.Equal("v1", page.Find("pre").TextContent));
+        ClickRow(page, "red.png");
+        Assert.Equal("/api/file-preview?path=" + Uri.EscapeDataString(Path.Combine(snapshots[0], "red.png")),
+            page.Find("img").GetAttribute("src"));
+
+        page.FindAll("tbody > tr").First(r => r.TextContent.Contains("Succeeded")).Click();   // the second run
+        page.Find("select").Change("Skipped");
+        Assert.Equal(["red.png"], page.FindAll("td.font-monospace").Select(td => td.TextContent.Trim()));
+        page.Find("select").Change("All");
+        page.Find("input[type=search]").Input("NOTES");
+        Assert.Equal(["notes.txt"], page.FindAll("td.font-monospace").Select(td => td.TextContent.Trim()));
+    }
+
+    [Fact]
+    public async Task Restore_lists_snapshots_previews_a_file_and_copies_it_back_to_the_source()
+    {
+        using var ctx = new DashboardContext();
+        var (ws, snapshots) = await TwoRunsAsync(ctx);
+        var page = ctx.Render<Restore>(p => p.Add(r => r.Id, ws.Id));
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".list-group button").Count));
+
+        page.FindAll(".list-group button").Last().Click();   // newest first: the first run's snapshot
+        page.WaitForAssertion(() => Assert.Contains("red.png", page.Markup));
+        ClickRow(page, "red.png");
+        page.WaitForAssertion(() => Assert.Equal("/api/file-preview?path=" + Uri.EscapeDataString(Path.Combine(snapshots[0], "red.png")),
+            page.Find("img").GetAttribute("src")));
+        ClickRow(page, "notes.txt");
+        page.WaitForAssertion(() => Assert.Equal("v1", page.Find("pre").TextContent));
+        page.FindAll("tr").Last(r => r.TextContent.Contains("notes.txt")).QuerySelector("button")!.Click();
+        page.Find(".modal-footer .btn-primary").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Restored: notes.txt", page.Markup));
+        Assert.Equal("v1", File.ReadAllText(Path.Combine(ws.SourceFolders[0], "notes.txt")));
+    }
+}
