@@ -34,10 +34,10 @@ public class EditTests
         return ws;
     }
 
-    private static IRenderedComponent<Edit> RenderEdit(DashboardContext ctx, Guid id)
+    private static IRenderedComponent<Edit> RenderEdit(DashboardContext ctx, Workspace ws)
     {
-        var page = ctx.Render<Edit>(p => p.Add(e => e.Id, id));
-        page.WaitForAssertion(() => Assert.Contains("Save changes", page.Markup));
+        var page = ctx.Render<Edit>(p => p.Add(e => e.Id, ws.Id));
+        page.WaitForAssertion(() => Assert.Equal(ws.Name, page.Find("input[placeholder='e.g. Client photos']").GetAttribute("value")));
         return page;
     }
 
@@ -83,7 +83,7 @@ public class EditTests
     {
         using var ctx = NewContext();
         var seeded = await SeedAsync(ctx, "Docs", w => w.BackupMethod = BackupMethod.Incremental);
-        var page = RenderEdit(ctx, seeded.Id);
+        var page = RenderEdit(ctx, seeded);
 
         page.Find("input[placeholder='e.g. Client photos']").Change("Docs edited");
         page.FindAll(".input-group")[1].QuerySelector("button.btn-outline-danger")!.Click();
@@ -104,12 +104,11 @@ public class EditTests
         var seeded = await SeedAsync(ctx, "Docs");
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
 
-        ctx.Render<Edit>();
-        Assert.EndsWith("/workspaces", nav.Uri);
+        var fresh = ctx.Render<Edit>();
+        fresh.WaitForAssertion(() => Assert.EndsWith("/workspaces", nav.Uri));
 
         var copy = ctx.Render<Edit>(p => p.Add(e => e.SourceId, seeded.Id));
-        copy.WaitForAssertion(() => Assert.Contains("Create copy", copy.Markup));
-        copy.FindAll("input.font-monospace").Last().Change(TestEnvironment.NewFolder());
+        copy.WaitForAssertion(() => Assert.Contains("Copy of Docs", copy.Markup));
         Button(copy, "Add exclusion rule").Click();
         Assert.DoesNotContain(ExclusionRuleType.GlobPattern.ToString(), copy.Markup);
         Assert.DoesNotContain("Quick presets", copy.Markup);
@@ -125,7 +124,7 @@ public class EditTests
         using var ctx = NewContext();
         await SeedAsync(ctx, "Docs");
         var other = await SeedAsync(ctx, "Other");   // two workspaces, as a downgraded Free user has
-        var page = RenderEdit(ctx, other.Id);
+        var page = RenderEdit(ctx, other);
 
         page.Find("input[placeholder='e.g. Client photos']").Change("DOCS");
         await page.Find("form").SubmitAsync();
@@ -144,7 +143,7 @@ public class EditTests
         var seeded = await SeedAsync(ctx, "Docs");
         string full = TestEnvironment.NewFolder(), elsewhere = Path.Combine(TestEnvironment.NewFolder(), "old");
         File.WriteAllText(Path.Combine(full, "old.txt"), "old");
-        var page = RenderEdit(ctx, seeded.Id);
+        var page = RenderEdit(ctx, seeded);
 
         page.FindAll("input.font-monospace").Last().Change(full);
         await page.Find("form").SubmitAsync();

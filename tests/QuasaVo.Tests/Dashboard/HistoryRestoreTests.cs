@@ -30,8 +30,8 @@ public class HistoryRestoreTests
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-1));
     }
 
-    private static void ClickRow<T>(IRenderedComponent<T> page, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
-        page.FindAll("tr").Last(r => r.TextContent.Contains(text)).Click();
+    private static Task ClickRow<T>(IRenderedComponent<T> page, string text) where T : Microsoft.AspNetCore.Components.IComponent =>
+        page.FindAll("tr").Last(r => r.TextContent.Contains(text)).ClickAsync(new());
 
     [Fact]
     public async Task History_shows_runs_with_file_details_filters_and_previews()
@@ -44,9 +44,9 @@ public class HistoryRestoreTests
         var runs = page.FindAll("tbody > tr").Where(r => r.TextContent.Contains("Succeeded")).ToList();
         Assert.Equal([("1", "1"), ("2", "0")], runs.Select(r => (r.Children[4].TextContent, r.Children[5].TextContent)));
         runs[1].Click();                                     // the first run
-        ClickRow(page, "notes.txt");
-        page.WaitForAssertion(() => Assert.Equal("v1", page.Find("pre").TextContent));
-        ClickRow(page, "red.png");
+        await ClickRow(page, "notes.txt");
+        Assert.Equal("v1", page.Find("pre").TextContent);
+        await ClickRow(page, "red.png");
         Assert.Equal("/api/file-preview?path=" + Uri.EscapeDataString(Path.Combine(snapshots[0], "red.png")),
             page.Find("img").GetAttribute("src"));
 
@@ -66,17 +66,16 @@ public class HistoryRestoreTests
         var page = ctx.Render<Restore>(p => p.Add(r => r.Id, ws.Id));
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".list-group button").Count));
 
-        page.FindAll(".list-group button").Last().Click();   // newest first: the first run's snapshot
-        page.WaitForAssertion(() => Assert.Contains("red.png", page.Markup));
-        ClickRow(page, "red.png");
-        page.WaitForAssertion(() => Assert.Equal("/api/file-preview?path=" + Uri.EscapeDataString(Path.Combine(snapshots[0], "red.png")),
-            page.Find("img").GetAttribute("src")));
-        ClickRow(page, "notes.txt");
-        page.WaitForAssertion(() => Assert.Equal("v1", page.Find("pre").TextContent));
-        page.FindAll("tr").Last(r => r.TextContent.Contains("notes.txt")).QuerySelector("button")!.Click();
-        page.Find(".modal-footer .btn-primary").Click();
+        await page.FindAll(".list-group button").Last().ClickAsync(new());   // newest first: the first run's snapshot
+        await ClickRow(page, "red.png");
+        Assert.Equal("/api/file-preview?path=" + Uri.EscapeDataString(Path.Combine(snapshots[0], "red.png")),
+            page.Find("img").GetAttribute("src"));
+        await ClickRow(page, "notes.txt");
+        Assert.Equal("v1", page.Find("pre").TextContent);
+        await page.FindAll("tr").Last(r => r.TextContent.Contains("notes.txt")).QuerySelector("button")!.ClickAsync(new());
+        await page.Find(".modal-footer .btn-primary").ClickAsync(new());
 
-        page.WaitForAssertion(() => Assert.Contains("Restored: notes.txt", page.Markup));
+        Assert.Contains("Restored: notes.txt", page.Markup);
         Assert.Equal("v1", File.ReadAllText(Path.Combine(ws.SourceFolders[0], "notes.txt")));
     }
 }
