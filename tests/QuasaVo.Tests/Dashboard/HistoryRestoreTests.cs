@@ -59,6 +59,22 @@ public class HistoryRestoreTests
     }
 
     [Fact]
+    public async Task History_on_the_Free_tier_shows_the_last_30_runs_and_an_upgrade_prompt()
+    {
+        using var ctx = new DashboardContext();
+        var ws = new Workspace { Name = "Docs", SourceFolders = [TestEnvironment.NewFolder()], NasDestinationPath = TestEnvironment.NewFolder() };
+        await ctx.Get<IWorkspaceRepository>().AddAsync(ws);
+        for (var i = 0; i < 31; i++)
+            await ctx.Get<IBackupRunRepository>().AddAsync(new BackupRun { WorkspaceId = ws.Id, WorkspaceName = ws.Name,
+                Status = BackupRunStatus.Succeeded, StartedAt = DateTimeOffset.UtcNow.AddHours(-i) });
+
+        var page = ctx.Render<History>(p => p.Add(h => h.Id, ws.Id));
+
+        page.WaitForAssertion(() => Assert.Contains("See your full backup history", page.Markup));
+        Assert.Equal(30, page.FindAll("tbody > tr").Count);
+    }
+
+    [Fact]
     public async Task Restore_lists_snapshots_previews_a_file_and_copies_it_back_to_the_source()
     {
         using var ctx = new DashboardContext();
