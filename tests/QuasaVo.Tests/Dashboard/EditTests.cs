@@ -11,14 +11,6 @@ namespace QuasaVo.Tests.Dashboard;
 [Collection(nameof(DataDirectory))]
 public class EditTests
 {
-    /// <summary>Save writes through a scope the page makes itself; such a scope gets the host's repository.</summary>
-    internal static DashboardContext NewContext()
-    {
-        var ctx = new DashboardContext();
-        ctx.Services.AddScoped(_ => ctx.Get<IServiceScopeFactory>().CreateScope().ServiceProvider.GetRequiredService<IWorkspaceRepository>());
-        return ctx;
-    }
-
     private static IElement Button(IRenderedComponent<Edit> page, string text) =>
         page.FindAll("button").First(b => b.TextContent.Trim() == text);
 
@@ -44,7 +36,7 @@ public class EditTests
     [Fact]
     public async Task Create_saves_sources_destination_method_schedule_retention_and_rules()
     {
-        using var ctx = NewContext();
+        using var ctx = new DashboardContext();
         string src1 = TestEnvironment.NewFolder(), src2 = TestEnvironment.NewFolder(), dest = TestEnvironment.NewFolder();
         var page = ctx.Render<Edit>();
 
@@ -81,7 +73,7 @@ public class EditTests
     [Fact]
     public async Task Edit_saves_the_changed_fields_of_a_workspace()
     {
-        using var ctx = NewContext();
+        using var ctx = new DashboardContext();
         var seeded = await SeedAsync(ctx, "Docs", w => w.BackupMethod = BackupMethod.Incremental);
         var page = RenderEdit(ctx, seeded);
 
@@ -100,7 +92,7 @@ public class EditTests
     [Fact]
     public async Task Free_tier_allows_one_workspace_and_hides_paid_rules_and_presets()
     {
-        using var ctx = NewContext();
+        using var ctx = new DashboardContext();
         var seeded = await SeedAsync(ctx, "Docs");
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
 
@@ -121,7 +113,7 @@ public class EditTests
     [Fact]
     public async Task A_name_another_workspace_has_is_refused()
     {
-        using var ctx = NewContext();
+        using var ctx = new DashboardContext();
         await SeedAsync(ctx, "Docs");
         var other = await SeedAsync(ctx, "Other");   // two workspaces, as a downgraded Free user has
         var page = RenderEdit(ctx, other);
@@ -139,7 +131,7 @@ public class EditTests
     [InlineData("Delete content at destination")]
     public async Task A_non_empty_destination_is_kept_moved_or_emptied_before_saving(string choice)
     {
-        using var ctx = NewContext();
+        using var ctx = new DashboardContext();
         var seeded = await SeedAsync(ctx, "Docs");
         string full = TestEnvironment.NewFolder(), elsewhere = Path.Combine(TestEnvironment.NewFolder(), "old");
         File.WriteAllText(Path.Combine(full, "old.txt"), "old");

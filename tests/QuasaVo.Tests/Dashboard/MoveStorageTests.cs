@@ -12,7 +12,7 @@ public class MoveStorageTests
     [Fact]
     public async Task Move_storage_moves_every_backed_up_file_and_points_the_workspace_at_the_new_folder()
     {
-        using var ctx = EditTests.NewContext();
+        using var ctx = new DashboardContext();
         var ws = new Workspace { Name = "Docs", SourceFolders = [TestEnvironment.NewFolder()], NasDestinationPath = TestEnvironment.NewFolder() };
         // Added through the repository the page gets, which keeps tracking it, as after an earlier page's save.
         await ctx.Services.GetRequiredService<IWorkspaceRepository>().AddAsync(ws);
