@@ -55,7 +55,6 @@ builder.Services.AddScoped<IBackupEngine, BackupEngine>();
 builder.Services.AddSingleton<FileWatcherManager>();
 builder.Services.AddSingleton<IFileWatcherManager>(sp => sp.GetRequiredService<FileWatcherManager>());
 builder.Services.AddSingleton<IBackupTrigger>(sp => sp.GetRequiredService<FileWatcherManager>());
-builder.Services.AddHostedService<EngineHostedService>();
 
 builder.Services.AddSingleton<DowngradeService>();
 builder.Services.AddSingleton<IFolderPicker, TrayFolderPicker>();
@@ -64,6 +63,9 @@ builder.Services.AddHostedService<EmailNotificationService>();
 #if WINDOWS
 builder.Services.AddHostedService<NotificationService>();
 #endif
+// Hosted services start in registration order and stop in reverse: the engine comes after the
+// bus listeners above, so they hear the runs it interrupts and re-triggers.
+builder.Services.AddHostedService<EngineHostedService>();
 
 builder.Services.AddLocalization(o => o.ResourcesPath = "Resources");
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();

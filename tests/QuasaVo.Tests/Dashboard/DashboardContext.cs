@@ -2,6 +2,7 @@ using Bunit;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using QuasaVo.Core;
 
 namespace QuasaVo.Tests.Dashboard;
@@ -37,7 +38,15 @@ public sealed class DashboardContext : BunitContext
     {
         base.Dispose(disposing);
         _scope.Dispose();
-        _host.Dispose();
+        // The program's own app.Run stops and disposes the host once the application stops. The
+        // factory's Dispose would stop it a second time at once, running each hosted service's
+        // StopAsync twice in parallel (dotnet/aspnetcore#40271), so the host is left to app.Run.
+        _host.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication();
+        SpinWait.SpinUntil(() =>
+        {
+            try { _host.Services.GetService<IHostApplicationLifetime>(); return false; }
+            catch (ObjectDisposedException) { return true; }
+        }, TimeSpan.FromSeconds(30));
     }
 }
 

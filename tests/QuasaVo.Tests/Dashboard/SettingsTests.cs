@@ -18,9 +18,10 @@ public class SettingsTests
         page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
 
     [Fact]
-    public void Save_stores_the_settings_in_the_settings_file()
+    public async Task Save_stores_the_settings_in_the_settings_file_and_keeps_the_hidden_state()
     {
         using var ctx = new DashboardContext();
+        await ctx.Get<IAppSettingsService>().SaveAsync(new AppSettings { DismissedUpdateVersion = "9.9.9" });
         var page = Render(ctx);
 
         page.Find("#numMaxRuns").Change("4");
@@ -28,20 +29,22 @@ public class SettingsTests
 
         page.WaitForAssertion(() => Assert.Contains("Saved", page.Markup));
         Assert.Equal(4, new AppSettingsService().Current.MaxConcurrentRuns);
+        Assert.Equal("9.9.9", new AppSettingsService().Current.DismissedUpdateVersion);
     }
 
     [Fact]
-    public async Task Reset_restores_the_defaults_but_keeps_the_accepted_terms()
+    public async Task Reset_restores_the_defaults_but_keeps_the_accepted_terms_and_hidden_state()
     {
         using var ctx = new DashboardContext();
         var settings = ctx.Get<IAppSettingsService>();
-        await settings.SaveAsync(new AppSettings { MaxConcurrentRuns = 7, Theme = "dark", TermsAccepted = true });
+        await settings.SaveAsync(new AppSettings { MaxConcurrentRuns = 7, Theme = "dark", TermsAccepted = true, DismissedUpdateVersion = "9.9.9" });
         var page = Render(ctx);
 
         ClickButton(page, "Reset to defaults");
 
         page.WaitForAssertion(() => Assert.Equal(2, settings.Current.MaxConcurrentRuns));
         Assert.True(settings.Current.TermsAccepted);
+        Assert.Equal("9.9.9", settings.Current.DismissedUpdateVersion);
         Assert.Equal("system", ctx.JSInterop.VerifyInvoke("setTheme").Arguments[0]);
     }
 

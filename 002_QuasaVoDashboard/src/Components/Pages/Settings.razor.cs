@@ -687,6 +687,8 @@ public class Settings : ComponentBase
                 SchedulingNudgeCount        = current.SchedulingNudgeCount,
                 OnboardingUsedAdvancedSetup = current.OnboardingUsedAdvancedSetup,
                 ReviewPromptDismissed       = current.ReviewPromptDismissed,
+                DismissedUpdateVersion      = current.DismissedUpdateVersion,
+                SuccessfulBackupCount       = current.SuccessfulBackupCount,
             };
         }
         catch (Exception ex)
@@ -743,6 +745,8 @@ public class Settings : ComponentBase
             SchedulingNudgeCount        = SettingsService.Current.SchedulingNudgeCount,
             OnboardingUsedAdvancedSetup = SettingsService.Current.OnboardingUsedAdvancedSetup,
             ReviewPromptDismissed       = SettingsService.Current.ReviewPromptDismissed,
+            DismissedUpdateVersion      = SettingsService.Current.DismissedUpdateVersion,
+            SuccessfulBackupCount       = SettingsService.Current.SuccessfulBackupCount,
         };
         // Giving EditForm a different Model object makes it build a new EditContext, which drops
         // any validation messages tied to the old object.
