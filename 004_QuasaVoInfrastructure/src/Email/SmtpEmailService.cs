@@ -57,9 +57,10 @@ public sealed class SmtpEmailService : IEmailService
             message.Body = new TextPart("html") { Text = bodyHtml };
 
             using var client = new SmtpClient();
-            // StartTlsWhenAvailable upgrades only if the server offers STARTTLS.
+            // StartTls fails the connection when the server does not offer STARTTLS, so nothing is
+            // sent in plain text while SSL is on.
             var socketOpts = s.SmtpUseSsl
-                ? SecureSocketOptions.StartTlsWhenAvailable
+                ? SecureSocketOptions.StartTls
                 : SecureSocketOptions.None;
 
             await client.ConnectAsync(s.SmtpHost, s.SmtpPort, socketOpts, ct);

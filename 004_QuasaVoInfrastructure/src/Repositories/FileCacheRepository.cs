@@ -59,9 +59,9 @@ public sealed class FileCacheRepository : IFileCacheRepository
             }
             else
             {
-                // If the same new path appears twice in the batch, two rows are added, because the
-                // lookup is never updated with the new row.
-                _db.FileStateCaches.Add(new FileStateCache
+                // The new row joins the lookup, so a later entry of the batch with the same path in
+                // any case updates it instead of adding a second row.
+                _db.FileStateCaches.Add(existing[e.RelativePath] = new FileStateCache
                 {
                     WorkspaceId = workspaceId,
                     RelativePath = e.RelativePath,

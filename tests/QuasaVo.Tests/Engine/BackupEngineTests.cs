@@ -18,6 +18,7 @@ public class BackupEngineTests
         var first = await host.RunAsync(ws);
         Assert.Equal((BackupRunStatus.Succeeded, 2, 0, 1), (first.Status, first.FilesWritten, first.FilesSkipped, first.FilesDeleted));
         Assert.Equal(["a.txt", "sub/b.txt"], Files(dest));
+        Assert.Equal(File.GetLastWriteTimeUtc(Path.Combine(src, "a.txt")), File.GetLastWriteTimeUtc(Path.Combine(dest, "a.txt")));
 
         Write(Path.Combine(src, "a.txt"), "a changed");
         var second = await host.RunAsync(ws);

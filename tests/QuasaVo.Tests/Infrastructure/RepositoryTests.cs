@@ -44,6 +44,19 @@ public class RepositoryTests
     }
 
     [Fact]
+    public async Task Workspace_added_with_values_equal_to_the_CLR_defaults_keeps_them()
+    {
+        var ws = NewWorkspace("Sundays");
+        ws.TriggerOnFileChanges = false;
+        ws.Schedule.DayOfWeek = 0;
+        ws.RetentionPolicy = RetentionPolicy.Unlimited;
+        await Workspaces().AddAsync(ws);
+
+        var loaded = (await Workspaces().GetByIdAsync(ws.Id))!;
+        Assert.Equal((false, 0, 0), (loaded.TriggerOnFileChanges, loaded.Schedule.DayOfWeek, loaded.RetentionPolicy.MaxVersions));
+    }
+
+    [Fact]
     public async Task Soft_delete_hides_and_restore_brings_back_disabled_then_permanent_delete_removes()
     {
         var ws = NewWorkspace("Docs");
@@ -142,9 +155,16 @@ public class RepositoryTests
         await new FileCacheRepository(TestEnvironment.NewDb(_dbPath)).UpsertBatchAsync(wsId,
             [new FileStateCache { RelativePath = "A.TXT", SourceSizeBytes = 10, SourceLastWriteUtc = t.AddDays(1) }]);
 
+        await new FileCacheRepository(TestEnvironment.NewDb(_dbPath)).UpsertBatchAsync(wsId,
+        [
+            new FileStateCache { RelativePath = "c.txt", SourceSizeBytes = 3, SourceLastWriteUtc = t },
+            new FileStateCache { RelativePath = "C.txt", SourceSizeBytes = 4, SourceLastWriteUtc = t },
+        ]);
+
         var cache = new FileCacheRepository(TestEnvironment.NewDb(_dbPath));
         var rows = await cache.GetByWorkspaceAsync(wsId);
-        Assert.Equal(2, rows.Count);
+        Assert.Equal(3, rows.Count);
+        Assert.Equal(4L, rows["c.txt"].SourceSizeBytes);
         Assert.Equal((10L, t.AddDays(1)), (rows["a.txt"].SourceSizeBytes, rows["a.txt"].SourceLastWriteUtc));
 
         await cache.DeleteStaleAsync(wsId, new HashSet<string> { "b.txt" });

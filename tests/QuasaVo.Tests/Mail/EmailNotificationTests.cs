@@ -44,11 +44,23 @@ public class EmailNotificationTests
             WorkspaceName = "Docs", Status = BackupRunStatus.Failed, ErrorMessage = "Destination <NAS> not accessible", CompletedAt = DateTimeOffset.UtcNow,
         });
 
-        var mail = await received.WaitAsync(TimeSpan.FromSeconds(10));
+        var mail = (await received.WaitAsync(TimeSpan.FromSeconds(10)))!;
         Assert.Equal(("QuasaVo: \"Docs\" backup failed", "quasavo@localhost", "me@localhost"),
             (mail.Subject, mail.From.Mailboxes.Single().Address, mail.To.Mailboxes.Single().Address));
         Assert.Contains("Destination &lt;NAS&gt; not accessible", mail.HtmlBody);
         Assert.Contains("href=\"http://localhost:5000/logs\"", mail.HtmlBody);
+    }
+
+    [Fact]
+    public async Task With_SSL_on_no_mail_goes_to_a_server_that_offers_no_STARTTLS()
+    {
+        using var smtp = new TcpListener(IPAddress.Loopback, 0);
+        using var host = await HostMailingToAsync(smtp, useSsl: true);
+        var received = ReceiveAsync(smtp);
+
+        await Notifier(host).SendFailureAsync(new BackupRun { WorkspaceName = "Docs", Status = BackupRunStatus.Failed, CompletedAt = DateTimeOffset.UtcNow });
+
+        Assert.Null(await received.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
@@ -61,20 +73,20 @@ public class EmailNotificationTests
 
         await Notifier(host).SendWeeklyDigestAsync(DateTimeOffset.Now.AddDays(-1));
 
-        var mail = await received.WaitAsync(TimeSpan.FromSeconds(10));
+        var mail = (await received.WaitAsync(TimeSpan.FromSeconds(10)))!;
         Assert.Equal(BackupRunStatus.Succeeded, run.Status);
         Assert.StartsWith("QuasaVo: your weekly backup summary", mail.Subject);
         Assert.Contains($"<td style=\"padding:6px 8px\">{run.WorkspaceName}</td>\n  <td style=\"padding:6px 8px;text-align:center\">1</td>", mail.HtmlBody);
     }
 
     /// <summary>A started host whose settings send mail to the listener, which is started too.</summary>
-    private static async Task<WebApplicationFactory<Program>> HostMailingToAsync(TcpListener smtp)
+    private static async Task<WebApplicationFactory<Program>> HostMailingToAsync(TcpListener smtp, bool useSsl = false)
     {
         smtp.Start();
         var host = new WebApplicationFactory<Program>();
         await host.Services.GetRequiredService<IAppSettingsService>().SaveAsync(new AppSettings
         {
-            SmtpHost = "127.0.0.1", SmtpPort = ((IPEndPoint)smtp.LocalEndpoint).Port, SmtpUseSsl = false,
+            SmtpHost = "127.0.0.1", SmtpPort = ((IPEndPoint)smtp.LocalEndpoint).Port, SmtpUseSsl = useSsl,
             SmtpFromAddress = "quasavo@localhost", SmtpToAddress = "me@localhost",
         });
         return host;
@@ -98,8 +110,8 @@ public class EmailNotificationTests
         return await scope.ServiceProvider.GetRequiredService<IBackupEngine>().RunAsync(ws);
     }
 
-    /// <summary>Answers one SMTP session on the listener and returns the message it carried.</summary>
-    private static async Task<MimeMessage> ReceiveAsync(TcpListener listener)
+    /// <summary>Answers one SMTP session on the listener and returns the message it carried, if any.</summary>
+    private static async Task<MimeMessage?> ReceiveAsync(TcpListener listener)
     {
         using var client = await listener.AcceptTcpClientAsync();
         var reader = new StreamReader(client.GetStream());
@@ -116,7 +128,7 @@ public class EmailNotificationTests
             await writer.WriteLineAsync("250 ok");
         }
         await writer.WriteLineAsync("221 bye");
-        return MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data.ToString())));
+        return data.Length == 0 ? null : MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data.ToString())));
     }
 
     /// <summary>Keeps the subjects of the mails it is asked to send.</summary>

@@ -68,8 +68,10 @@ internal sealed class WorkspaceConfiguration : IEntityTypeConfiguration<Workspac
         // Owned types map into the Workspace table, hence the explicit column names.
         builder.OwnsOne(w => w.RetentionPolicy, rp =>
         {
+            // Always sent on insert, so 0 (unlimited) is not taken for unset and stored as 10.
             rp.Property(r => r.MaxVersions)
                 .HasDefaultValue(10)
+                .ValueGeneratedNever()
                 .HasColumnName("RetentionMaxVersions");
 
             rp.Property(r => r.MaxAgeDays)
@@ -95,14 +97,18 @@ internal sealed class WorkspaceConfiguration : IEntityTypeConfiguration<Workspac
                 .HasDefaultValue(0)
                 .HasColumnName("ScheduleTimeOfDayMinute");
 
-            // Default 1 applies only when the database supplies the value on insert.
+            // Default 1 applies only to rows written without the column: the value is always sent on
+            // insert, so Sunday (0) is kept.
             s.Property(x => x.DayOfWeek)
                 .HasDefaultValue(1)
+                .ValueGeneratedNever()
                 .HasColumnName("ScheduleDayOfWeek");
         });
 
+        // Always sent on insert, so false is not taken for unset and stored as true.
         builder.Property(w => w.TriggerOnFileChanges)
-            .HasDefaultValue(true);
+            .HasDefaultValue(true)
+            .ValueGeneratedNever();
 
         builder.Property(w => w.CreatedAt)
             .IsRequired();
