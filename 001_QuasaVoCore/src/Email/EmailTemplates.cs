@@ -65,7 +65,7 @@ public static class EmailTemplates
         // Six days after the start gives an inclusive seven-day range, so a start on the 1st ends
         // on the 7th.
         var weekEnd = weekStart.AddDays(6);
-        var subject = $"{Brand}: your weekly backup summary ({weekStart:MMM d}-{weekEnd:d})";
+        var subject = $"{Brand}: your weekly backup summary ({weekStart:MMM d}-{weekEnd:%d})";
 
         // An empty row list leaves the table with only its header.
         var rowsHtml = string.Join("\n", rows.Select(r =>

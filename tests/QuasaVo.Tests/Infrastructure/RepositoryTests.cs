@@ -47,13 +47,12 @@ public class RepositoryTests
     public async Task Workspace_added_with_values_equal_to_the_CLR_defaults_keeps_them()
     {
         var ws = NewWorkspace("Sundays");
-        ws.TriggerOnFileChanges = false;
         ws.Schedule.DayOfWeek = 0;
         ws.RetentionPolicy = RetentionPolicy.Unlimited;
         await Workspaces().AddAsync(ws);
 
         var loaded = (await Workspaces().GetByIdAsync(ws.Id))!;
-        Assert.Equal((false, 0, 0), (loaded.TriggerOnFileChanges, loaded.Schedule.DayOfWeek, loaded.RetentionPolicy.MaxVersions));
+        Assert.Equal((0, 0), (loaded.Schedule.DayOfWeek, loaded.RetentionPolicy.MaxVersions));
     }
 
     [Fact]

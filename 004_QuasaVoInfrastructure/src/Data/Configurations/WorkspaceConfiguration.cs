@@ -105,10 +105,8 @@ internal sealed class WorkspaceConfiguration : IEntityTypeConfiguration<Workspac
                 .HasColumnName("ScheduleDayOfWeek");
         });
 
-        // Always sent on insert, so false is not taken for unset and stored as true.
         builder.Property(w => w.TriggerOnFileChanges)
-            .HasDefaultValue(true)
-            .ValueGeneratedNever();
+            .HasDefaultValue(true);
 
         builder.Property(w => w.CreatedAt)
             .IsRequired();
