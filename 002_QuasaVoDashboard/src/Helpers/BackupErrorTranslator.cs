@@ -40,8 +40,8 @@ public static class BackupErrorTranslator
                    "will be skipped on this run.";
 
         // ---- Network / UNC path failures ------------------------------
+        // "The specified network name is no longer available" is left to the mid-copy branch below.
         if (Contains(msg, "network path was not found") ||
-            Contains(msg, "network name is no longer available") ||
             (Contains(msg, "\\\\") && Contains(msg, "not found")))
         {
             // Quoted text is preferred. Otherwise only a drive root such as "E:\" is shown.
@@ -205,15 +205,15 @@ public static class BackupErrorTranslator
         source.Contains(value, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Returns the first letter followed by a colon anywhere in the text, uppercased with a
-    /// backslash appended.
+    /// Returns the first single letter (not the end of a word such as "failed:") followed by a
+    /// colon anywhere in the text, uppercased with a backslash appended.
     /// </summary>
     private static string? ExtractDriveLetter(string msg)
     {
         // Matches things like "E:\" or "E:\Backup"
         for (int i = 0; i < msg.Length - 1; i++)
         {
-            if (char.IsLetter(msg[i]) && msg[i + 1] == ':')
+            if (char.IsLetter(msg[i]) && msg[i + 1] == ':' && (i == 0 || !char.IsLetter(msg[i - 1])))
                 return $"{char.ToUpperInvariant(msg[i])}:\\";
         }
         return null;

@@ -68,6 +68,11 @@ public sealed class NotificationService : IHostedService
             // balloon updates follow.
             return;
         }
+        catch (TimeoutException)
+        {
+            // A slow STA thread does not fail startup: the handlers are still attached, and the
+            // icon updates once the loop has captured its context.
+        }
 
         _bus.RunStarted += OnRunStarted;
         _bus.RunCompleted += OnRunCompleted;

@@ -95,10 +95,10 @@ public sealed class SleepPreventionService : IHostedService, IDisposable
     {
         var remaining = Interlocked.Decrement(ref _activeRuns);
         // Recomputes only when the count reaches zero. An extra completion that drives it negative
-        // is clamped back to 0.
+        // is clamped back to 0, unless a run has started since.
         if (remaining <= 0)
         {
-            Volatile.Write(ref _activeRuns, 0);
+            Interlocked.CompareExchange(ref _activeRuns, 0, remaining);
             UpdateSleepState();
         }
     }

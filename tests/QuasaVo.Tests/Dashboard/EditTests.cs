@@ -149,7 +149,7 @@ public class EditTests
         else if (choice.StartsWith("Delete"))
             Button(page, "Yes, delete permanently").Click();
 
-        // Keep saves without awaiting, so nothing renders once it is done: the address is polled.
+        // The clicks return before the save (and the move or delete) finish on the thread pool: the address is polled.
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         for (var i = 0; i < 100 && !nav.Uri.EndsWith("/workspaces"); i++) await Task.Delay(100);
         Assert.EndsWith("/workspaces", nav.Uri);
@@ -157,5 +157,47 @@ public class EditTests
         Assert.Equal((full, choice.StartsWith("Keep")), (ws.NasDestinationPath, ws.MirrorPreserveExtraAtDest));
         Assert.Equal(choice.StartsWith("Keep"), File.Exists(Path.Combine(full, "old.txt")));
         Assert.Equal(choice.StartsWith("Move"), File.Exists(Path.Combine(elsewhere, "old.txt")));
+    }
+
+    [Fact]
+    public async Task Keep_content_shows_the_save_stopping_on_a_source_folder_gone_meanwhile()
+    {
+        using var ctx = new DashboardContext();
+        var seeded = await SeedAsync(ctx, "Docs");
+        var full = TestEnvironment.NewFolder();
+        File.WriteAllText(Path.Combine(full, "old.txt"), "old");
+        var page = RenderEdit(ctx, seeded);
+
+        page.FindAll("input.font-monospace").Last().Change(full);
+        await page.Find("form").SubmitAsync();
+        Directory.Delete(seeded.SourceFolders[0]);   // as when its drive is unplugged while the prompt is open
+        await Button(page, "Keep content at destination").ClickAsync(new());
+
+        page.WaitForAssertion(() => Assert.Contains("Source folder doesn't exist.", page.Markup));
+        Assert.Empty(page.FindAll(".spinner-border"));
+    }
+
+    [Fact]
+    public async Task Content_moved_to_another_volume_arrives_with_its_folders()
+    {
+        using var ctx = new DashboardContext();
+        var seeded = await SeedAsync(ctx, "Docs");
+        var full = TestEnvironment.NewFolder();
+        Directory.CreateDirectory(Path.Combine(full, "sub", "empty"));
+        File.WriteAllText(Path.Combine(full, "sub", "old.txt"), "old");
+        var elsewhere = Path.Combine("/dev/shm", "quasavo-" + Guid.NewGuid().ToString("N"));   // tmpfs, not the temp folder's volume
+        var page = RenderEdit(ctx, seeded);
+
+        page.FindAll("input.font-monospace").Last().Change(full);
+        await page.Find("form").SubmitAsync();
+        Button(page, "Move content elsewhere").Click();
+        page.Find("input[placeholder*='OldFiles']").Input(elsewhere);
+        await Button(page, "Move and save").ClickAsync(new());
+
+        Assert.EndsWith("/workspaces", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        Assert.Equal("old", File.ReadAllText(Path.Combine(elsewhere, "sub", "old.txt")));
+        Assert.True(Directory.Exists(Path.Combine(elsewhere, "sub", "empty")));
+        Assert.Empty(Directory.GetFileSystemEntries(full));
+        Directory.Delete(elsewhere, recursive: true);
     }
 }

@@ -75,6 +75,20 @@ public class HistoryRestoreTests
     }
 
     [Fact]
+    public async Task History_names_the_drive_of_a_copy_that_failed_as_not_ready()
+    {
+        using var ctx = new DashboardContext();
+        var ws = new Workspace { Name = "Docs", SourceFolders = [TestEnvironment.NewFolder()], NasDestinationPath = TestEnvironment.NewFolder() };
+        await ctx.Get<IWorkspaceRepository>().AddAsync(ws);
+        await ctx.Get<IBackupRunRepository>().AddAsync(new BackupRun { WorkspaceId = ws.Id, WorkspaceName = ws.Name,
+            Status = BackupRunStatus.Failed, StartedAt = DateTimeOffset.UtcNow, ErrorMessage = @"Copy failed: E:\Photos\a.jpg - The device is not ready." });
+
+        var page = ctx.Render<History>(p => p.Add(h => h.Id, ws.Id));
+
+        page.WaitForAssertion(() => Assert.Contains(@"Drive E:\ isn't ready.", page.Markup));
+    }
+
+    [Fact]
     public async Task Restore_lists_snapshots_previews_a_file_and_copies_it_back_to_the_source()
     {
         using var ctx = new DashboardContext();

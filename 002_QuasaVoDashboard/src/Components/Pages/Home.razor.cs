@@ -42,6 +42,8 @@ public class Home : ComponentBase, IDisposable
     private readonly HashSet<Guid> _queuedNow = [];
     private readonly HashSet<Guid> _pausedNow = [];
     private readonly Dictionary<Guid, BackupProgress> _liveProgress = [];
+    // Runs whose completion arrived: a reload that read them as Running earlier does not seed them.
+    private readonly HashSet<Guid> _completedRuns = [];
     private readonly HashSet<Guid> _sourcesOffline = [];
 
     private string _upgradePromptBenefit = string.Empty;
@@ -316,9 +318,10 @@ public class Home : ComponentBase, IDisposable
         _ = InvokeAsync(async () =>
         {
             // The entry is removed before the reload. LoadDataAsync seeds a new Scanning entry
-            // only if the stored latest run still says Running, so a completed run leaves no
-            // progress bar behind.
+            // only if the stored latest run still says Running and its completion has not arrived,
+            // so a completed run leaves no progress bar behind, not even from a reload under way.
             _liveProgress.Remove(run.WorkspaceId);
+            _completedRuns.Add(run.Id);
             _queuedNow.Remove(run.WorkspaceId);
             _pausedNow.Remove(run.WorkspaceId);
             await LoadDataAsync();
@@ -394,7 +397,7 @@ public class Home : ComponentBase, IDisposable
         // navigates to Dashboard while a backup is already running.
         foreach (var (wsId, run) in _lastRuns)
         {
-            if (run.Status == BackupRunStatus.Running && !_liveProgress.ContainsKey(wsId))
+            if (run.Status == BackupRunStatus.Running && !_liveProgress.ContainsKey(wsId) && !_completedRuns.Contains(run.Id))
                 _liveProgress[wsId] = new BackupProgress
                 {
                     Phase         = "Scanning",
@@ -1314,7 +1317,7 @@ public class Home : ComponentBase, IDisposable
             builder.AddMarkupContent(244, "<span class=\"badge bg-danger ms-1\" title=\"One or more source folders could not be found\">⚠ Source offline</span>");
         builder.CloseElement();
 
-        // True when there is no schedule at all; NextScheduled then prints "-".
+        // False when there is no schedule (Frequency None): the card then claims no automatic run.
         var showNextScheduled = ws.Schedule is null || ws.Schedule.Frequency != ScheduleFrequency.None;
 
         if (last is not null)

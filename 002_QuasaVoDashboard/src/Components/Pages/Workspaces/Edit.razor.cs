@@ -153,8 +153,8 @@ public partial class Edit : ComponentBase
     // ── Save ─────────────────────────────────────────────────────────────
     private async Task Save()
     {
-        // ConfirmSaveDespiteWarnings and OnDestKeepContent call Save without awaiting it. This
-        // flag stops a second save from starting while one is in progress.
+        // This flag stops a second save (a second click or submit) from starting while one is in
+        // progress.
         if (_saving) return;
         _saving = true;
         _savingStatus = L["SavingStatusPreparing"].Value;
@@ -367,13 +367,13 @@ public partial class Edit : ComponentBase
     }
 
     /// <summary>User acknowledged the folder warnings and wants to save anyway.</summary>
-    private void ConfirmSaveDespiteWarnings()
+    private async Task ConfirmSaveDespiteWarnings()
     {
         // Keep _folderWarnings non-null so Save() skips the folder existence check.
         _folderWarnings ??= new FolderWarnings();
-        // Save is not awaited. It catches its own exceptions and reports them through
-        // _errorMessage.
-        Save();
+        // Save is awaited, so the page renders its final state (saving cleared, _errorMessage
+        // set when it stops or throws) once it returns.
+        await Save();
     }
 
     private void CancelFolderWarnings()
@@ -385,14 +385,14 @@ public partial class Edit : ComponentBase
     }
 
 
-    private void OnDestKeepContent()
+    private async Task OnDestKeepContent()
     {
         // Choosing to keep the existing content maps to MirrorPreserveExtraAtDest = true when the
         // workspace is written.
         _destPreserveExisting = true;
         _destConflictResolved = true;
         _destNonEmptyPath = null;
-        Save();
+        await Save();
     }
 
     private void OnDestPickNewFolder()
@@ -452,7 +452,20 @@ public partial class Edit : ComponentBase
                     // If an entry of the same name exists at the target, the move throws and the
                     // loop stops. Entries moved before that point stay at the target.
                     if (File.Exists(entry)) File.Move(entry, dstPath, overwrite: false);
-                    else if (Directory.Exists(entry)) Directory.Move(entry, dstPath);
+                    else if (Directory.Exists(entry))
+                    {
+                        // Directory.Move cannot cross volumes: there the folder's files are moved
+                        // one by one (File.Move copies across), then the emptied folder is removed.
+                        try { Directory.Move(entry, dstPath); }
+                        catch (IOException) when (!Path.Exists(dstPath))
+                        {
+                            foreach (var dir in Directory.GetDirectories(entry, "*", SearchOption.AllDirectories).Prepend(entry))
+                                Directory.CreateDirectory(Path.Combine(dstPath, Path.GetRelativePath(entry, dir)));
+                            foreach (var file in Directory.GetFiles(entry, "*", SearchOption.AllDirectories))
+                                File.Move(file, Path.Combine(dstPath, Path.GetRelativePath(entry, file)));
+                            Directory.Delete(entry, recursive: true);
+                        }
+                    }
                 }
             });
             _destPreserveExisting = false;

@@ -321,6 +321,15 @@ public class MoveStorage : ComponentBase
             _moveError = "The new folder is the same as the current one.";
             return;
         }
+        // A folder inside the current one (or the current one with a trailing separator) would be
+        // deleted with it once the files are copied.
+        var currentBase = _workspace.NasDestinationPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        if (newPath.Length > currentBase.Length && newPath.StartsWith(currentBase, StringComparison.OrdinalIgnoreCase)
+            && Path.EndsInDirectorySeparator(newPath[..(currentBase.Length + 1)]))
+        {
+            _moveError = "The new folder cannot be the current one or a folder inside it.";
+            return;
+        }
 
         // Set before the first await so the progress view replaces the form while the copy runs.
         _moving = true;
@@ -343,9 +352,9 @@ public class MoveStorage : ComponentBase
                 if (sourceFile.Length <= _workspace.NasDestinationPath.Length)
                     continue;
 
-                // Drops the base and its separator. For base "Z:\Old" (6 chars), "Z:\Old\a\b.txt"
-                // becomes "a\b.txt".
-                var relative = sourceFile[(_workspace.NasDestinationPath.Length + 1)..];
+                // Drops the base and the separators after it. For base "Z:\Old" (6 chars) or "Z:\Old\",
+                // "Z:\Old\a\b.txt" becomes "a\b.txt".
+                var relative = sourceFile[_workspace.NasDestinationPath.Length..].TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 var destination = Path.Combine(newPath, relative);
                 var destDir = Path.GetDirectoryName(destination)!;
 
@@ -381,7 +390,8 @@ public class MoveStorage : ComponentBase
         catch (Exception ex)
         {
             // Any failure while listing, copying or saving lands here. _done stays false, so the
-            // form is shown again with this message.
+            // form is shown again with this message and the workspace's unsaved path put back.
+            _workspace.NasDestinationPath = _oldPath;
             _moveError = $"Move failed after {_filesDone} file(s): {ex.Message}";
         }
         finally
