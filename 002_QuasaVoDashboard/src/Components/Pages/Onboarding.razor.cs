@@ -66,6 +66,8 @@ public partial class Onboarding : ComponentBase
 
     // Step 4 - running
     private bool _saving;
+    // The workspace once stored, so a retry after a later step threw does not store a second one.
+    private Workspace? _savedWorkspace;
 
     // Step 5
     private string _licenceKey = string.Empty;
@@ -360,11 +362,12 @@ public partial class Onboarding : ComponentBase
     private async Task RunFirstBackup()
     {
         // The finally resets _saving even when saving or triggering throws, and the page then
-        // stays on step 4. If TriggerNowAsync throws, the workspace has already been saved.
+        // stays on step 4. If TriggerNowAsync throws, the workspace has already been saved, and a
+        // retry reuses it.
         _saving = true;
         try
         {
-            var ws = await CreateWorkspaceAsync(isEnabled: true);
+            var ws = _savedWorkspace ??= await CreateWorkspaceAsync(isEnabled: true);
             await Trigger.TriggerNowAsync(ws.Id);
             _postLicenceUrl = $"/?obws={ws.Id}";
             _step = 5;
@@ -392,7 +395,7 @@ public partial class Onboarding : ComponentBase
         _saving = true;
         try
         {
-            await CreateWorkspaceAsync(isEnabled: false);
+            _savedWorkspace ??= await CreateWorkspaceAsync(isEnabled: false);
             _postLicenceUrl = "/?onskip=1";
             _step = 5;
         }
