@@ -10,9 +10,11 @@ namespace QuasaVo.Engine.Strategies;
 /// Old layout example:  dest\Source1\Foo.txt
 /// New layout example:  dest\Foo.txt
 ///
-/// Migration is idempotent: if a file already exists at the flat path the prefixed copy is
-/// simply deleted (no data loss). If the prefixed directory ends up empty after the move it
-/// is removed so the new flat tree is clean.
+/// Migration is idempotent: if the same file (same size and last-write time) already exists at
+/// the flat path the prefixed copy is deleted; a differing one stays under the prefix (no data
+/// loss). If the prefixed directory ends up empty after the move it is removed so the new flat
+/// tree is clean. A folder named like a source that a source also holds as a subfolder is
+/// genuine backup data and is left alone.
 ///
 /// Both methods are cheap no-ops when no old-prefix directories exist.
 /// </summary>
@@ -44,7 +46,7 @@ internal static class DestinationMigration
                 continue;
 
             var prefixedDir = Path.Combine(destinationRoot, prefix);
-            if (!Directory.Exists(prefixedDir))
+            if (!Directory.Exists(prefixedDir) || IsBackedUpFolder(sourceFolders, prefix))
                 continue;
 
             logger.LogInformation(
@@ -108,7 +110,7 @@ internal static class DestinationMigration
                     continue;
 
                 var prefixedDir = Path.Combine(snapshotDir, prefix);
-                if (!Directory.Exists(prefixedDir))
+                if (!Directory.Exists(prefixedDir) || IsBackedUpFolder(sourceFolders, prefix))
                     continue;
 
                 var moved = MoveDirectoryContents(prefixedDir, snapshotDir, logger);
@@ -141,7 +143,8 @@ internal static class DestinationMigration
     /// <summary>
     /// Moves every file in <paramref name="sourceDir"/> into <paramref name="destRoot"/>,
     /// preserving relative sub-directory structure.
-    /// If a file already exists at the destination the source copy is deleted (already migrated).
+    /// If the same file already exists at the destination the source copy is deleted (already
+    /// migrated); a differing one is left where it is.
     /// Returns the count of files actually moved (excludes deletions of already-migrated files).
     /// </summary>
     private static int MoveDirectoryContents(string sourceDir, string destRoot, ILogger logger)
@@ -161,14 +164,15 @@ internal static class DestinationMigration
                 if (!Directory.Exists(newParent))
                     Directory.CreateDirectory(newParent);
 
-                // When a flat copy exists it wins and the prefixed copy is deleted, so reruns
-                // converge and nothing is overwritten.
+                // When the same flat copy exists the prefixed copy is deleted, so reruns converge;
+                // a differing flat file (another source's) leaves it under the prefix, so nothing
+                // is overwritten or lost.
                 if (!File.Exists(newPath))
                 {
                     File.Move(filePath, newPath);
                     moved++;
                 }
-                else
+                else if (IsSameFile(filePath, newPath))
                 {
                     // Already exists in new location - delete the prefixed copy.
                     File.Delete(filePath);
@@ -187,6 +191,20 @@ internal static class DestinationMigration
         }
 
         return moved;
+    }
+
+    /// <summary>
+    /// True when a source holds a subfolder named <paramref name="prefix"/>, whose backup lands in
+    /// the folder of that name, or when a source is out of reach, so that cannot be told.
+    /// </summary>
+    private static bool IsBackedUpFolder(IReadOnlyList<string> sourceFolders, string prefix) =>
+        sourceFolders.Any(s => !Directory.Exists(s) || Directory.Exists(Path.Combine(s, prefix)));
+
+    /// <summary>Same size and last-write times within 2 seconds, as the strategies judge an unchanged file.</summary>
+    private static bool IsSameFile(string a, string b)
+    {
+        FileInfo x = new(a), y = new(b);
+        return x.Length == y.Length && Math.Abs((x.LastWriteTimeUtc - y.LastWriteTimeUtc).TotalSeconds) < 2;
     }
 
     private static string GetLeafName(string folderPath) =>

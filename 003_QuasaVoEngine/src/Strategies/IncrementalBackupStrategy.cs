@@ -6,7 +6,8 @@ using Microsoft.Extensions.Logging;
 namespace QuasaVo.Engine.Strategies;
 
 // Creates a new timestamped snapshot folder per run under _snapshots/.
-// Only changed/new files are copied; unchanged files are skipped. Retention prunes old snapshots.
+// Only changed/new files are copied; unchanged files are skipped. Retention prunes old snapshots
+// but keeps those holding the only copy of a file this run did not write.
 public sealed class IncrementalBackupStrategy
 {
     public const string SnapshotFolderName = "_snapshots";
@@ -34,15 +35,18 @@ public sealed class IncrementalBackupStrategy
         ConcurrentBag<FileStateCache>? cacheUpdates = null)
     {
         var stats = new IncrementalStats();
-        // Snapshots live in a fixed subfolder of the destination. Both the latest-snapshot lookup
-        // and retention list only this folder.
+        // Snapshots live in a fixed subfolder of the destination. Both the snapshot lookup and
+        // retention list only this folder.
         var snapshotsRoot = Path.Combine(destinationPath, SnapshotFolderName);
 
         // Migrate an older destination layout if needed.
         DestinationMigration.MigrateSnapshotsIfNeeded(sourceFolders, snapshotsRoot, _logger);
 
-        // Find the most recent existing snapshot (used to detect unchanged files).
-        var previousSnapshot = await FindLatestSnapshotAsync(snapshotsRoot, ct);
+        // The existing snapshots, newest first (used to detect unchanged files).
+        var previousSnapshots = await FindSnapshotsAsync(snapshotsRoot, ct);
+        // Snapshots holding the newest copy of a file this run skipped or failed to copy; retention
+        // keeps them.
+        var holders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Scan all source files upfront so we know the full set before copying.
         var scannedExcluded = new List<(string Path, long Size)>();
@@ -93,14 +97,17 @@ public sealed class IncrementalBackupStrategy
                 if (checkPause is not null) await checkPause(ct);
                 processed++;
 
+                // A snapshot holds only the files its run copied, so the newest snapshot holding
+                // this file has its latest copy.
+                var previousSnapshot = previousSnapshots.FirstOrDefault(d => File.Exists(Path.Combine(d, relativePath)));
                 var previousFilePath = previousSnapshot is not null
                     ? Path.Combine(previousSnapshot, relativePath)
                     : null;
 
-                // The file is compared with its copy in the newest existing snapshot only. With no
-                // previous snapshot, every file is copied.
+                // The file is compared with that copy. With no snapshot holding it, it is copied.
                 if (IsUpToDate(sourcePath, previousFilePath))
                 {
+                    holders.Add(previousSnapshot!);
                     stats.FilesSkipped++;
                     stats.AddFileDetail(new BackupRunFileEntry(relativePath, "Skipped", 0));
                 }
@@ -125,7 +132,11 @@ public sealed class IncrementalBackupStrategy
                                 stats.BytesWritten += entry.SizeBytes;
                             }
                         },
-                        onError: err => stats.Errors.Add(err),
+                        onError: err =>
+                        {
+                            stats.Errors.Add(err);
+                            if (previousSnapshot is not null) holders.Add(previousSnapshot);
+                        },
                         logger: _logger, ct: ct);
                 }
 
@@ -171,17 +182,17 @@ public sealed class IncrementalBackupStrategy
                 _logger.LogInformation(
                     "Copy phase complete - {Written} written ({Bytes}), {Skipped} unchanged, {Errors} error(s)",
                     stats.FilesWritten, FormatBytes(stats.BytesWritten), stats.FilesSkipped, stats.Errors.Count);
-
-            await ApplyRetentionAsync(snapshotsRoot, retention, ct);
         }
         catch (OperationCanceledException)
         {
-            // A cancellation during copying or pruning removes the new snapshot folder, then is
-            // rethrown so the caller still sees the cancellation. Retention is not applied on that
-            // path.
+            // A cancellation during copying removes the new snapshot folder, then is rethrown so
+            // the caller still sees the cancellation. Retention is not applied on that path.
             CleanupPartialSnapshot(newSnapshotDir);
             throw;
         }
+
+        // Pruning starts once the new snapshot is complete, so a cancellation while pruning keeps it.
+        await ApplyRetentionAsync(snapshotsRoot, retention, holders, ct);
         return stats;
     }
 
@@ -218,15 +229,15 @@ public sealed class IncrementalBackupStrategy
     }
 
     /// <summary>
-    /// Returns null when the snapshots root has no subfolders.
+    /// Returns the snapshot folders newest first; empty when the snapshots root has no subfolders.
     /// </summary>
-    private async Task<string?> FindLatestSnapshotAsync(string snapshotsRoot, CancellationToken ct)
+    private async Task<List<string>> FindSnapshotsAsync(string snapshotsRoot, CancellationToken ct)
     {
         var snapshots = await _nas.ListDirectoriesAsync(snapshotsRoot, ct);
         // Timestamp-based names sort lexicographically, newest first
         return snapshots
             .OrderByDescending(d => Path.GetFileName(d), StringComparer.Ordinal)
-            .FirstOrDefault();
+            .ToList();
     }
 
     // Scans all source folders and returns a map of relative path → local absolute path.
@@ -309,9 +320,10 @@ public sealed class IncrementalBackupStrategy
 
     private static bool IsUpToDate(string sourcePath, string? previousFilePath)
     {
-        // A missing previous copy counts as changed. After that, a size difference alone is enough
+        // A missing previous copy counts as changed, and so does a source gone since the scan (its
+        // copy then fails as that file's error). After that, a size difference alone is enough
         // to copy.
-        if (previousFilePath is null || !File.Exists(previousFilePath)) return false;
+        if (previousFilePath is null || !File.Exists(previousFilePath) || !File.Exists(sourcePath)) return false;
         var src = new FileInfo(sourcePath);
         var previous = new FileInfo(previousFilePath);
         if (src.Length != previous.Length) return false;
@@ -322,6 +334,7 @@ public sealed class IncrementalBackupStrategy
     private async Task ApplyRetentionAsync(
         string snapshotsRoot,
         RetentionPolicy retention,
+        IReadOnlySet<string> holders,
         CancellationToken ct)
     {
         var allSnapshots = await _nas.ListDirectoriesAsync(snapshotsRoot, ct);
@@ -358,9 +371,11 @@ public sealed class IncrementalBackupStrategy
             }
         }
 
-        // Always keep the newest snapshot regardless of policy.
+        // Always keep the newest snapshot regardless of policy, and those holding the only copy of
+        // a file this run did not write.
         if (snapshots.Count > 0)
             toDelete.Remove(snapshots[0]);
+        toDelete.ExceptWith(holders);
 
         foreach (var dir in toDelete)
         {

@@ -51,9 +51,10 @@ public sealed class MirrorBackupStrategy
         // Last-writer-wins for duplicate relative paths across folders is intentional (documented
         // behaviour: users should avoid duplicate folder destinations, but we don't crash).
         var _excludedEntries = new List<(string Path, long Size)>();
+        var missingSources = new List<string>();
         var sourceIndex = BuildSourceIndex(
             sourceFolders, onProgress, ct, exclusionFilter, inclusionFilter,
-            excludedSink: _excludedEntries);
+            excludedSink: _excludedEntries, missingSink: missingSources);
 
         // Mirror the entries into MirrorStats so the run log's File Details section
         // surfaces them as "Excluded" rows. We cap at 1000 to keep storage bounded on
@@ -253,8 +254,9 @@ public sealed class MirrorBackupStrategy
         // Skipped when the workspace opts into PreserveExtraAtDest — orphans are left
         // in place at the destination so the user (or a downstream tool) can inspect
         // them later. The destination is never touched again after this pass anyway,
-        // so leaving them costs nothing once the run finishes.
-        if (!preserveExtraAtDest)
+        // so leaving them costs nothing once the run finishes. It is skipped too when a source
+        // folder was missing during the scan, whose backed-up files would all look like orphans.
+        if (!preserveExtraAtDest && missingSources.Count == 0)
         {
             // The listing is taken after the copy phase. Files just written therefore appear in
             // it, but they match the source index, so they are kept.
@@ -273,9 +275,6 @@ public sealed class MirrorBackupStrategy
                 if (relativePath.StartsWith("_snapshots", StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                // A source folder that was missing during the scan contributes no keys. Every
-                // destination file under it is then deleted as an orphan, unless
-                // preserveExtraAtDest is set.
                 if (!sourceIndex.ContainsKey(relativePath))
                 {
                     // Inc #64.3 (ROADMAP §7.2): retry delete on transient errors.
@@ -298,7 +297,7 @@ public sealed class MirrorBackupStrategy
         else
         {
             _logger.LogDebug(
-                "PreserveExtraAtDest is set - skipping orphan deletion at {Dest}",
+                "PreserveExtraAtDest is set or a source folder is missing - skipping orphan deletion at {Dest}",
                 destinationPath);
         }
 
@@ -314,13 +313,15 @@ public sealed class MirrorBackupStrategy
     /// when supplied, every relative path the exclusion filter rejected lands here, with
     /// its size, so <see cref="ExecuteAsync"/> can record it as an "Excluded" file detail.
     /// </param>
+    /// <param name="missingSink">Collects the non-blank source folders that were not found.</param>
     private Dictionary<string, string> BuildSourceIndex(
         IReadOnlyList<string> sourceFolders,
         Action<BackupProgress>? onProgress,
         CancellationToken ct,
         ExclusionFilter? exclusionFilter = null,
         InclusionFilter? inclusionFilter = null,
-        List<(string Path, long Size)>? excludedSink = null)
+        List<(string Path, long Size)>? excludedSink = null,
+        List<string>? missingSink = null)
     {
         // The index is case-insensitive, so "A.txt" and "a.txt" from different folders count as a
         // collision, and only one of them is copied.
@@ -333,6 +334,7 @@ public sealed class MirrorBackupStrategy
             if (!Directory.Exists(folder))
             {
                 _logger.LogWarning("Source folder not found, skipping: {Folder}", folder);
+                if (!string.IsNullOrWhiteSpace(folder)) missingSink?.Add(folder);
                 continue;
             }
 
@@ -462,9 +464,9 @@ public sealed class MirrorBackupStrategy
     /// </summary>
     private static bool IsUpToDate(string sourcePath, string destPath)
     {
-        // A missing destination always means a copy. A missing source would make the Length read
-        // below throw.
-        if (!System.IO.File.Exists(destPath)) return false;
+        // A missing destination always means a copy, and so does a source gone since the scan (its
+        // copy then fails as that file's error instead of the Length read below throwing).
+        if (!System.IO.File.Exists(destPath) || !System.IO.File.Exists(sourcePath)) return false;
 
         var localInfo  = new FileInfo(sourcePath);
         var remoteInfo = new FileInfo(destPath);

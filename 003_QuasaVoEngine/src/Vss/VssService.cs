@@ -39,25 +39,34 @@ public sealed class VssService : IVssService
         var shadowIds    = new List<string>();
         var driveMapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var drive in drives)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-
-            var result = await TryCreateShadowCopyAsync(drive, ct);
-            if (result is null)
+            foreach (var drive in drives)
             {
-                _logger.LogWarning(
-                    "VSS: could not create shadow copy for drive '{Drive}' - falling back to direct access",
-                    drive);
+                ct.ThrowIfCancellationRequested();
 
-                // All or nothing: if any volume fails, the copies already made are removed and the
-                // caller reads the live folders.
-                await DeleteAsync(shadowIds, CancellationToken.None);
-                return null;
+                var result = await TryCreateShadowCopyAsync(drive, ct);
+                if (result is null)
+                {
+                    _logger.LogWarning(
+                        "VSS: could not create shadow copy for drive '{Drive}' - falling back to direct access",
+                        drive);
+
+                    // All or nothing: if any volume fails, the copies already made are removed and the
+                    // caller reads the live folders.
+                    await DeleteAsync(shadowIds, CancellationToken.None);
+                    return null;
+                }
+
+                shadowIds.Add(result.Value.ShadowId);
+                driveMapping[drive] = result.Value.DevicePath;
             }
-
-            shadowIds.Add(result.Value.ShadowId);
-            driveMapping[drive] = result.Value.DevicePath;
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancel after some volumes got copies removes those copies before it is rethrown.
+            await DeleteAsync(shadowIds, CancellationToken.None);
+            throw;
         }
 
         var remapped = sourceFolders
@@ -124,7 +133,8 @@ public sealed class VssService : IVssService
 
     /// <summary>
     /// Runs the synchronous WMI call on a thread-pool thread.
-    /// Returns (ShadowId, DeviceObject) on success, or null on any failure.
+    /// Returns (ShadowId, DeviceObject) on success, or null on any failure, after deleting a copy
+    /// that was made but whose device path could not be read.
     /// </summary>
     private async Task<(string ShadowId, string DevicePath)?> TryCreateShadowCopyAsync(
         string volume,
@@ -132,6 +142,8 @@ public sealed class VssService : IVssService
     {
         return await Task.Run<(string ShadowId, string DevicePath)?>(() =>
         {
+            // Set once a copy exists, so a failure after that deletes it rather than leaving it.
+            string? shadowId = null;
             try
             {
                 using var shadowClass = new ManagementClass("Win32_ShadowCopy");
@@ -158,7 +170,7 @@ public sealed class VssService : IVssService
                     return null;
                 }
 
-                var shadowId = outParams["ShadowID"]?.ToString();
+                shadowId = outParams["ShadowID"]?.ToString();
                 if (string.IsNullOrEmpty(shadowId))
                     return null;
 
@@ -173,11 +185,14 @@ public sealed class VssService : IVssService
                         return (shadowId, deviceObject);
                 }
 
+                DeleteAsync([shadowId], CancellationToken.None).GetAwaiter().GetResult();
                 return null;
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "VSS: exception creating shadow copy for volume '{Volume}'", volume);
+                if (!string.IsNullOrEmpty(shadowId))
+                    DeleteAsync([shadowId], CancellationToken.None).GetAwaiter().GetResult();
                 return null;
             }
         }, ct);

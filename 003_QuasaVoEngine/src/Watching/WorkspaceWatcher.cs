@@ -122,8 +122,19 @@ public sealed class WorkspaceWatcher : IDisposable
 
     public Task TriggerNowAsync()
     {
-        _currentRunTask = RunBackupAsync();
+        StartRun();
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Starts a run and makes it the current one; a trigger that only notes a follow-up ends at
+    /// once and leaves the running one current.
+    /// </summary>
+    private Task StartRun()
+    {
+        var run = RunBackupAsync();
+        if (!run.IsCompleted) _currentRunTask = run;
+        return run;
     }
 
     /// <summary>Cancels the active run's CancellationTokenSource directly.</summary>
@@ -134,6 +145,9 @@ public sealed class WorkspaceWatcher : IDisposable
 
     public Task CancelRunAsync()
     {
+        // A run waiting for a global slot has no token source yet; clearing its queued flag ends
+        // the wait.
+        _isQueued = false;
         _runCts?.Cancel();
         return Task.CompletedTask;
     }
@@ -171,7 +185,7 @@ public sealed class WorkspaceWatcher : IDisposable
             // One-shot timer, rebuilt on every event, so the backup starts only after
             // DebounceSeconds with no new events; for example 30 s of quiet after the last save.
             _debounceTimer = new Timer(
-                _ => { _currentRunTask = RunBackupAsync(); },
+                _ => StartRun(),
                 null,
                 TimeSpan.FromSeconds(_workspace.DebounceSeconds),
                 Timeout.InfiniteTimeSpan);
@@ -188,7 +202,10 @@ public sealed class WorkspaceWatcher : IDisposable
             _logger.LogDebug(
                 "Backup already in progress for '{Name}' - pending run queued",
                 _workspace.Name);
-            return;
+            // The run may have released the lock and checked the flag before it was set; then
+            // this trigger takes the lock and runs itself.
+            if (!await _runLock.WaitAsync(0))
+                return;
         }
 
         // Cleared before running because this run will already see every change made up to now, so
@@ -207,18 +224,25 @@ public sealed class WorkspaceWatcher : IDisposable
                     "Global run limit reached for '{Name}' - queued, waiting for a slot",
                     _workspace.Name);
 
-                // Polls every 5 seconds rather than waiting on the limiter, and gives up only on
-                // dispose; a queued run holds _runLock, so new triggers set the pending flag
-                // instead of queuing again.
+                // Polls every 5 seconds rather than waiting on the limiter, and gives up on
+                // dispose or on a cancel, which clears _isQueued; a queued run holds _runLock, so
+                // new triggers set the pending flag instead of queuing again.
                 while (!_globalLimiter.TryAcquire())
                 {
-                    if (_disposed)
+                    if (_disposed || !_isQueued)
                     {
                         _isQueued = false;
                         return;
                     }
 
                     await Task.Delay(TimeSpan.FromSeconds(5));
+                }
+
+                // A slot taken just after a dispose or cancel is given straight back.
+                if (_disposed || !_isQueued)
+                {
+                    _globalLimiter.Release();
+                    return;
                 }
 
                 _isQueued = false;
@@ -267,8 +291,8 @@ public sealed class WorkspaceWatcher : IDisposable
                 _isPaused    = false;
                 pauseSource.Dispose();
                 runCts.Dispose();
-                // Released only on paths where a slot was acquired; the queued-then-disposed path
-                // returns before reaching this block.
+                // Released only on paths where a slot was acquired; the queued-then-disposed or
+                // cancelled path returns before reaching this block.
                 _globalLimiter.Release();
             }
         }
@@ -287,7 +311,7 @@ public sealed class WorkspaceWatcher : IDisposable
                     _workspace.Name);
                 // The follow-up replaces _currentRunTask, so WaitForCurrentRunAsync callers from
                 // before the swap keep waiting only on the earlier run.
-                _currentRunTask = RunBackupAsync();
+                StartRun();
             }
         }
     }
@@ -317,8 +341,8 @@ public sealed class WorkspaceWatcher : IDisposable
                 _logger.LogInformation(
                     "Scheduled backup firing for '{Name}'", _workspace.Name);
                 // Awaited, so the next fire time is computed only after this run (or its pending
-                // handoff) returns.
-                await RunBackupAsync();
+                // handoff) returns; it is the current run that WaitForCurrentRunAsync awaits.
+                await StartRun();
             }
         }
         catch (OperationCanceledException)

@@ -1,4 +1,9 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using QuasaVo.Core.Abstractions;
 using QuasaVo.Core.Models;
+using QuasaVo.Engine.Strategies;
+using QuasaVo.Infrastructure.NasClient;
 using static QuasaVo.Tests.Engine.EngineHost;
 
 namespace QuasaVo.Tests.Engine;
@@ -139,5 +144,78 @@ public class BackupEngineTests
         Assert.NotNull(row.CompletedAt);
         Assert.Equal(["Deleted orphan.txt", "Excluded skip.tmp", "Skipped same.txt", "Written new.txt"],
             row.GetFileDetails().Select(d => $"{d.Operation} {d.RelativePath}").Order());
+    }
+
+    [Fact]
+    public async Task Mirror_keeps_the_backup_of_a_folder_named_like_the_source_a_file_gone_after_the_scan_and_a_missing_source()
+    {
+        await using var host = new EngineHost();
+        var ws = await host.AddWorkspaceAsync();
+        string src = ws.SourceFolders[0], dest = ws.NasDestinationPath;
+        Write(Path.Combine(src, "src", "y.txt"), "y");     // a subfolder named like the source folder
+        Write(Path.Combine(src, "gone.txt"), "gone");
+        await host.RunAsync(ws);
+        host.Bus.ProgressUpdated += p => { if (p.Phase == "Copying" && p.FilesChecked == 0) File.Delete(Path.Combine(src, "gone.txt")); };
+
+        var second = await host.RunAsync(ws);
+
+        Assert.Equal((BackupRunStatus.Succeeded, 0), (second.Status, second.FilesWritten));
+        Assert.Equal(["gone.txt", "src/y.txt"], Files(dest));
+        Directory.Move(src, src + "-unplugged");
+        var mirror = new MirrorBackupStrategy(new NasLocalClient(), NullLogger<MirrorBackupStrategy>.Instance);
+        await mirror.ExecuteAsync([src], dest, (_, _) => Task.CompletedTask, null, CancellationToken.None);
+        Assert.Equal(["gone.txt", "src/y.txt"], Files(dest));
+    }
+
+    [Fact]
+    public async Task Incremental_compares_with_every_snapshot_keeps_snapshots_holding_the_only_copy_and_a_cancel_while_pruning_keeps_the_new_one()
+    {
+        await using var host = new EngineHost();
+        var ws = await host.AddWorkspaceAsync(w =>
+        {
+            w.BackupMethod = BackupMethod.Incremental;
+            w.RetentionPolicy = new RetentionPolicy { MaxVersions = 1 };
+        });
+        var src = ws.SourceFolders[0];
+        var snapshots = Path.Combine(ws.NasDestinationPath, "_snapshots");
+        Write(Path.Combine(src, "b.txt"), "b");
+        using var cts = new CancellationTokenSource();
+        async Task<BackupRun> Run(string a)
+        {
+            await Task.Delay(1100);     // snapshot names are to the second
+            Write(Path.Combine(src, "a.txt"), a);
+            await using var scope = host.Services.CreateAsyncScope();
+            return await scope.ServiceProvider.GetRequiredService<IBackupEngine>().RunAsync(ws, cts.Token);
+        }
+
+        await Run("a");
+        var second = await Run("a2");
+        var third = await Run("a33");
+
+        Assert.Equal((1, 1, 1, 1), (second.FilesWritten, second.FilesSkipped, third.FilesWritten, third.FilesSkipped));
+        Assert.Equal(["a.txt b.txt", "a.txt"], Directory.GetDirectories(snapshots).Order().Select(d => string.Join(" ", Files(d))));
+        host.Bus.ProgressUpdated += p => { if (p.FilesTotal > 0 && p.FilesChecked == p.FilesTotal) cts.Cancel(); };
+        Assert.Equal(BackupRunStatus.Cancelled, (await Run("a444")).Status);
+        Assert.Equal("a444", File.ReadAllText(Path.Combine(Directory.GetDirectories(snapshots).Max()!, "a.txt")));
+    }
+
+    [Fact]
+    public async Task Incremental_layout_migration_keeps_a_second_sources_differing_file_and_a_file_gone_after_the_scan_fails_alone()
+    {
+        await using var host = new EngineHost();
+        var ws = await host.AddWorkspaceAsync(w => w.BackupMethod = BackupMethod.Incremental);
+        var src = ws.SourceFolders[0];
+        ws.SourceFolders.Add(Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(src)!, "other")).FullName);
+        var old = Path.Combine(ws.NasDestinationPath, "_snapshots", DateTimeOffset.UtcNow.AddMinutes(-1).ToString("yyyyMMdd_HHmmss"));
+        Write(Path.Combine(old, "src", "a.txt"), "one");
+        Write(Path.Combine(old, "other", "a.txt"), "two", daysAgo: 1);
+        Write(Path.Combine(src, "c.txt"), "c");
+        Write(Path.Combine(old, "c.txt"), "c");
+        host.Bus.ProgressUpdated += p => { if (p.Phase == "Copying" && p.FilesChecked == 0) File.Delete(Path.Combine(src, "c.txt")); };
+
+        var run = await host.RunAsync(ws);
+
+        Assert.Equal(BackupRunStatus.Succeeded, run.Status);
+        Assert.Equal(["a.txt", "c.txt", "other/a.txt"], Files(old));
     }
 }

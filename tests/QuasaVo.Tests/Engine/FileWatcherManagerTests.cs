@@ -134,4 +134,45 @@ public class FileWatcherManagerTests
         await watcher.WaitForCurrentRunAsync();
         Assert.Equal(BackupRunStatus.Cancelled, (await completed).Status);
     }
+
+    [Fact]
+    public async Task A_trigger_during_a_run_leaves_WaitForCurrentRunAsync_on_that_run()
+    {
+        var (host, ws) = await StartedAsync(w => w.IsEnabled = false);
+        await using var _ = host;
+        using var watcher = new WorkspaceWatcher(ws, host.Services, NullLogger<WorkspaceWatcher>.Instance, host.Get<IGlobalRunLimiter>());
+        var paused = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        host.Bus.RunStarted += _ => { if (paused.Task.IsCompleted) return; watcher.PauseAsync().Wait(); paused.SetResult(); };
+        await watcher.TriggerNowAsync();
+        await paused.Task;
+
+        await watcher.TriggerNowAsync();     // meets the run holding the lock: a follow-up is noted
+        var wait = watcher.WaitForCurrentRunAsync();
+        await Task.Delay(300);
+
+        Assert.False(wait.IsCompleted);
+        watcher.ResumeRun();
+        await wait;
+        await watcher.WaitForCurrentRunAsync();
+        Assert.Equal(BackupRunStatus.Succeeded, (await host.LatestRunAsync(ws.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task Cancel_drops_a_run_waiting_for_a_global_slot()
+    {
+        var (host, ws) = await StartedAsync();
+        await using var _ = host;
+        host.Settings.Current.MaxConcurrentRuns = 1;
+        var limiter = host.Get<IGlobalRunLimiter>();
+        Assert.True(limiter.TryAcquire());
+        await host.Trigger.TriggerNowAsync(ws.Id);
+
+        await host.Trigger.CancelRunAsync(ws.Id);
+        limiter.Release();
+
+        Assert.Empty(host.Trigger.GetQueuedWorkspaceIds());
+        await Task.Delay(6000);     // past the queued run's next look for a slot
+        Assert.Null(await host.LatestRunAsync(ws.Id));
+        Assert.Equal(0, limiter.ActiveCount);
+    }
 }
