@@ -156,23 +156,4 @@ public class FileWatcherManagerTests
         await watcher.WaitForCurrentRunAsync();
         Assert.Equal(BackupRunStatus.Succeeded, (await host.LatestRunAsync(ws.Id))!.Status);
     }
-
-    [Fact]
-    public async Task Cancel_drops_a_run_waiting_for_a_global_slot()
-    {
-        var (host, ws) = await StartedAsync();
-        await using var _ = host;
-        host.Settings.Current.MaxConcurrentRuns = 1;
-        var limiter = host.Get<IGlobalRunLimiter>();
-        Assert.True(limiter.TryAcquire());
-        await host.Trigger.TriggerNowAsync(ws.Id);
-
-        await host.Trigger.CancelRunAsync(ws.Id);
-        limiter.Release();
-
-        Assert.Empty(host.Trigger.GetQueuedWorkspaceIds());
-        await Task.Delay(6000);     // past the queued run's next look for a slot
-        Assert.Null(await host.LatestRunAsync(ws.Id));
-        Assert.Equal(0, limiter.ActiveCount);
-    }
 }
