@@ -172,7 +172,7 @@ internal static class DestinationMigration
                     File.Move(filePath, newPath);
                     moved++;
                 }
-                else if (IsSameFile(filePath, newPath))
+                else if (MirrorBackupStrategy.IsUpToDate(filePath, newPath))
                 {
                     // Already exists in new location - delete the prefixed copy.
                     File.Delete(filePath);
@@ -199,13 +199,6 @@ internal static class DestinationMigration
     /// </summary>
     private static bool IsBackedUpFolder(IReadOnlyList<string> sourceFolders, string prefix) =>
         sourceFolders.Any(s => !Directory.Exists(s) || Directory.Exists(Path.Combine(s, prefix)));
-
-    /// <summary>Same size and last-write times within 2 seconds, as the strategies judge an unchanged file.</summary>
-    private static bool IsSameFile(string a, string b)
-    {
-        FileInfo x = new(a), y = new(b);
-        return x.Length == y.Length && Math.Abs((x.LastWriteTimeUtc - y.LastWriteTimeUtc).TotalSeconds) < 2;
-    }
 
     private static string GetLeafName(string folderPath) =>
         Path.GetFileName(folderPath.TrimEnd(

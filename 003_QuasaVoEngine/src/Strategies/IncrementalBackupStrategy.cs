@@ -320,10 +320,10 @@ public sealed class IncrementalBackupStrategy
 
     private static bool IsUpToDate(string sourcePath, string? previousFilePath)
     {
-        // A missing previous copy counts as changed, and so does a source gone since the scan (its
-        // copy then fails as that file's error). After that, a size difference alone is enough
-        // to copy.
-        if (previousFilePath is null || !File.Exists(previousFilePath) || !File.Exists(sourcePath)) return false;
+        // No snapshot holding the file counts as changed (the caller found the copy already), and so
+        // does a source gone since the scan (its copy then fails as that file's error). After that,
+        // a size difference alone is enough to copy.
+        if (previousFilePath is null || !File.Exists(sourcePath)) return false;
         var src = new FileInfo(sourcePath);
         var previous = new FileInfo(previousFilePath);
         if (src.Length != previous.Length) return false;

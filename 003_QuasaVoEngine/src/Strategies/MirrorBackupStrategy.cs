@@ -462,7 +462,7 @@ public sealed class MirrorBackupStrategy
     /// have an identical byte size and a last-write timestamp within 2 seconds.
     /// The 2-second tolerance accommodates coarse timestamps on network drives.
     /// </summary>
-    private static bool IsUpToDate(string sourcePath, string destPath)
+    internal static bool IsUpToDate(string sourcePath, string destPath)
     {
         // A missing destination always means a copy, and so does a source gone since the scan (its
         // copy then fails as that file's error instead of the Length read below throwing).
