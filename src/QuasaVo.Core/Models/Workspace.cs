@@ -34,7 +34,7 @@ public sealed class Workspace
 
     /// <summary>
     /// How the NAS destination is updated on each run.
-    /// Mirror overwrites the destination in place. Versioned writes a fresh dated subfolder.
+    /// Mirror overwrites the destination in place. Incremental writes a fresh dated subfolder.
     /// </summary>
     public BackupMethod BackupMethod { get; set; }
 
@@ -73,7 +73,7 @@ public sealed class Workspace
 
     /// <summary>
     /// Mirror only. When false (default), destination paths that don't appear in the source are deleted so the NAS exactly matches the source folders.
-    /// When true, destination only extras are left untouched. Ignored for Versioned which never deletes.
+    /// When true, destination only extras are left untouched. Ignored for Incremental which never deletes.
     /// </summary>
     public bool MirrorPreserveExtraAtDest { get; set; }
 }

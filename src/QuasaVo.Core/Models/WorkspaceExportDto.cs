@@ -30,10 +30,10 @@ public sealed class WorkspaceExportDto
     /// <summary>Whether the workspace is enabled for scheduled runs.</summary>
     public bool IsEnabled { get; set; } = true;
 
-    /// <summary>Schedule frequency in canonical string form: "None", "Interval", "Daily", or "Weekly".</summary>
+    /// <summary>Schedule frequency in canonical string form: "None", "Hourly", "Daily", or "Weekly".</summary>
     public string ScheduleFrequency { get; set; } = "None";
 
-    /// <summary>Interval mode only: every X minutes/hours/days.</summary>
+    /// <summary>Hourly mode only: every X hours.</summary>
     public int ScheduleEvery { get; set; } = 1;
 
     /// <summary>Daily and Weekly modes only: hour of day (0-23) for the daily/weekly run.</summary>
@@ -64,7 +64,7 @@ public sealed class ExclusionRuleExportDto
     /// <summary>Friendly label shown in the UI. Optional on import.</summary>
     public string? Label { get; set; }
 
-    /// <summary>Rule type in canonical string form (e.g. "Folder", "FileExtension", "FilenamePattern").</summary>
+    /// <summary>Rule type in canonical string form (e.g. "FolderName", "FileExtension", "GlobPattern").</summary>
     public string Type { get; set; } = string.Empty;
 
     /// <summary>Pattern or value (folder path, bare extension, or filename glob).</summary>
