@@ -31,10 +31,9 @@ public sealed class NasLocalClient : INasClient
         // Closed first: its last buffered write would otherwise move the time set below.
         await dst.DisposeAsync();
         // Preserve LastWriteTimeUtc
-        var srcLastWrite = File.GetLastWriteTimeUtc(sourcePath);
         // Copies the source's modified time to the copy so a later comparison through
         // GetLastWriteTimeAsync sees both files as equal and does not copy again.
-        File.SetLastWriteTimeUtc(destinationPath, srcLastWrite);
+        File.SetLastWriteTimeUtc(destinationPath, File.GetLastWriteTimeUtc(sourcePath));
     }
 
     public Task DeleteFileAsync(string path, CancellationToken ct = default)

@@ -13,8 +13,8 @@ public sealed class AppSettingsService : IAppSettingsService
     private static readonly string SettingsPath = Path.Combine(QuasaVoPaths.DataDirectory, "settings.json");
     private static readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true };
 
-    private const string AutoStartKey = "QuasaVo";
-    private const string AutoStartReg = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+    private const string AutoStartValueName = "QuasaVo";
+    private const string AutoStartKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
 
     private AppSettings _current;
 
@@ -57,18 +57,18 @@ public sealed class AppSettingsService : IAppSettingsService
     {
         try
         {
-            using var key = Registry.CurrentUser.OpenSubKey(AutoStartReg, writable: true);
+            using var key = Registry.CurrentUser.OpenSubKey(AutoStartKeyPath, writable: true);
             if (key is null) return;
 
             if (enable)
             {
                 var processPath = Environment.ProcessPath ?? string.Empty;
                 if (!string.IsNullOrEmpty(processPath))
-                    key.SetValue(AutoStartKey, $"\"{processPath}\"");
+                    key.SetValue(AutoStartValueName, $"\"{processPath}\"");
             }
             else
             {
-                key.DeleteValue(AutoStartKey, throwOnMissingValue: false);
+                key.DeleteValue(AutoStartValueName, throwOnMissingValue: false);
             }
         }
         catch { /* Registry write failure is non-fatal */ }
