@@ -1,4 +1,4 @@
-namespace QuasaVo.Engine.Repositories;
+namespace QuasaVo.Engine;
 
 /// <summary>
 /// Pauses one backup run at its next file: the run awaits <see cref="WaitIfPausedAsync"/> before

@@ -1,7 +1,6 @@
 using System.IO;
 using QuasaVo.Core.Abstractions;
 using QuasaVo.Core.Models;
-using QuasaVo.Engine.Repositories;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
