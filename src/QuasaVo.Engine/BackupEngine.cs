@@ -398,7 +398,7 @@ public sealed class BackupEngine : IBackupEngine
                     : "Source not reachable at run start: {Path} - retrying ({Attempt}/{Max}) in {Sec}s",
                 path, attempt, cfg.NetworkStartRetryCount, cfg.NetworkStartRetryDelaySec);
 
-            // Status is set to WaitingForNetwork before each sleep and is not set back here; the
+            // Status is set to WaitingForDestination before each sleep and is not set back here; the
             // strategy callbacks move it on once copying starts.
             await onStatusChange(BackupRunStatus.WaitingForDestination, ct);
             await Task.Delay(TimeSpan.FromSeconds(cfg.NetworkStartRetryDelaySec), ct);

@@ -42,7 +42,7 @@ internal static class DestinationMigration
                 continue;
 
             // Never treat _snapshots as an old prefix.
-            if (prefix.Equals("_snapshots", StringComparison.OrdinalIgnoreCase))
+            if (prefix.Equals(IncrementalBackupStrategy.SnapshotFolderName, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             var prefixedDir = Path.Combine(destinationRoot, prefix);
@@ -106,7 +106,7 @@ internal static class DestinationMigration
                     continue;
 
                 // Never treat _snapshots as an old prefix.
-                if (prefix.Equals("_snapshots", StringComparison.OrdinalIgnoreCase))
+                if (prefix.Equals(IncrementalBackupStrategy.SnapshotFolderName, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 var prefixedDir = Path.Combine(snapshotDir, prefix);

@@ -41,29 +41,29 @@ public sealed class MirrorBackupStrategy
     {
         var stats = new MirrorStats();
 
-        // One-time layout migration: pre-ROADMAP (Spec 005) backups wrote directly at the
-        // destination root. Move those files (unmodified) into the per-workspace
-        // `<DestParentName>/` subfolder before the copy phase so the later comparison
+        // One-time layout migration: older backups kept each source's files in a
+        // `<source folder name>/` subfolder. Move those files (unmodified) up to the
+        // destination root before the copy phase so the later comparison
         // sees them in their canonical location and skips re-copying.
         DestinationMigration.MigrateIfNeeded(sourceFolders, destinationPath, _logger);
 
         // ── Phase 1: scan sources, build map: relativePath → absolute source path ────
         // Last-writer-wins for duplicate relative paths across folders is intentional (documented
         // behaviour: users should avoid duplicate folder destinations, but we don't crash).
-        var _excludedEntries = new List<(string Path, long Size)>();
+        var excludedEntries = new List<(string Path, long Size)>();
         var missingSources = new List<string>();
         var sourceIndex = BuildSourceIndex(
             sourceFolders, onProgress, ct, exclusionFilter, inclusionFilter,
-            excludedSink: _excludedEntries, missingSink: missingSources);
+            excludedSink: excludedEntries, missingSink: missingSources);
 
         // Mirror the entries into MirrorStats so the run log's File Details section
         // surfaces them as "Excluded" rows. We cap at 1000 to keep storage bounded on
         // workspaces with very permissive exclusion patterns; the `FilesExcluded` count
         // remains exact so the run-summary line is unaffected.
-        stats.FilesExcluded = _excludedEntries.Count;
+        stats.FilesExcluded = excludedEntries.Count;
         // Both the excluded list and MirrorStats hold the cap of 1000. Take just avoids building
         // detail entries that AddFileDetail would then throw away.
-        foreach (var (path, _) in _excludedEntries.Take(1000))
+        foreach (var (path, _) in excludedEntries.Take(1000))
             stats.AddFileDetail(new BackupRunFileEntry(path, "Excluded", 0, null));
 
         int totalFiles = sourceIndex.Count;
@@ -133,7 +133,7 @@ public sealed class MirrorBackupStrategy
             // destination-comparison skip and the successful write re-seed it.
             if (!sizeMatch)
             {
-                // ROADMAP §4.2 / BUG-7.11 — pre-flight skip check. If source and
+                // Pre-flight skip check. If source and
                 // destination agree on size AND mtime (2 s tolerance to cover
                 // SMB / FAT32 / WebDAV coarse-timestamp behaviour), the file
                 // is unchanged and we count it as Skipped WITHOUT opening a
@@ -143,7 +143,7 @@ public sealed class MirrorBackupStrategy
                 {
                     stats.FilesSkipped++;
                     stats.AddFileDetail(new BackupRunFileEntry(relativePath, "Skipped", 0, null));
-                    // Inc #93 — re-seed cache from disk so the history preserves the true transfer size.
+                    // Re-seed cache from disk so the history preserves the true transfer size.
                     // Accumulate even on skip so incremental run totals stay accurate.
                     if (cacheUpdates is not null)
                     {
@@ -162,7 +162,7 @@ public sealed class MirrorBackupStrategy
                 }
                 else
                 {
-                    // Inc #64.3 (ROADMAP §7.2): retry on transient errors + inter-step jitter.
+                    // Retry on transient errors + inter-step jitter.
                     await NasOperationRetry.CopyWithRetryAsync(
                         _nas, sourcePath, destPath, relativePath, destinationPath,
                         onStatusChange,
@@ -176,7 +176,7 @@ public sealed class MirrorBackupStrategy
                             {
                                 stats.FilesWritten++;
                                 stats.BytesWritten += entry.SizeBytes;
-                                // Inc #93 — seed cache with actual disk size so history always
+                                // Seed cache with actual disk size so history always
                                 // shows the true transfer total, even for big-file runs.
                                 if (cacheUpdates is not null)
                                 {
@@ -210,7 +210,7 @@ public sealed class MirrorBackupStrategy
             if (hasNewBytes || (processed % heartbeatEvery) == 0)
             {
                 lastReportedBytes = stats.BytesWritten;
-                // Inc #64.3b — heartbeat ticks without new bytes log nothing; user-facing
+                // Heartbeat ticks without new bytes log nothing; user-facing
                 // progress comes from the `onProgress?.Invoke(...)` emission below regardless.
                 if (hasNewBytes)
                 {
@@ -272,12 +272,12 @@ public sealed class MirrorBackupStrategy
                 var relativePath = Path.GetRelativePath(destinationPath, destFile);
 
                 // Never delete the _snapshots folder.
-                if (relativePath.StartsWith("_snapshots", StringComparison.OrdinalIgnoreCase))
+                if (relativePath.StartsWith(IncrementalBackupStrategy.SnapshotFolderName, StringComparison.OrdinalIgnoreCase))
                     continue;
 
                 if (!sourceIndex.ContainsKey(relativePath))
                 {
-                    // Inc #64.3 (ROADMAP §7.2): retry delete on transient errors.
+                    // Retry delete on transient errors.
                     bool deleted = await NasOperationRetry.DeleteWithRetryAsync(
                         _nas, destFile, relativePath, destinationPath,
                         onStatusChange,
@@ -309,7 +309,7 @@ public sealed class MirrorBackupStrategy
     /// <c>relative-path → absolute-source-path</c> for every file found.
     /// </summary>
     /// <param name="excludedSink">
-    /// Optional collector for the per-source-folder Recall audit (ROADMAP §1.11) —
+    /// Optional collector for the per-source-folder Recall audit —
     /// when supplied, every relative path the exclusion filter rejected lands here, with
     /// its size, so <see cref="ExecuteAsync"/> can record it as an "Excluded" file detail.
     /// </param>
@@ -385,7 +385,7 @@ public sealed class MirrorBackupStrategy
                 {
                     _logger.LogDebug("Excluded by rule: {File}", relativePath);
                     excludedTotal++;
-                    // ROADMAP §1.11 — Recall-parity audit: callers that supplied a
+                    // Recall-parity audit: callers that supplied a
                     // sink collect every excluded relative path so the orchestrator
                     // can record each excluded file. The size is best-effort — a
                     // missing FileInfo just zeroes it.

@@ -4,7 +4,7 @@ using QuasaVo.Core.Models;
 namespace QuasaVo.Engine.Watching;
 
 /// <summary>
-/// Spec 012 — engine-side file-watcher manager. Owns one <see cref="System.IO.FileSystemWatcher"/>
+/// Engine-side file-watcher manager. Owns one <see cref="System.IO.FileSystemWatcher"/>
 /// per registered workspace, debounces change events in a rolling window, and fires a
 /// <see cref="BackupTrigger.FileWatcher"/>-tagged backup after each quiet interval.
 ///
@@ -15,7 +15,7 @@ namespace QuasaVo.Engine.Watching;
 public interface IFileWatcherManager : IBackupTrigger, IDisposable
 {
     /// <summary>
-    /// Initial sweep — enumerates all workspaces with <see cref="Workspace.WatchModeEnabled"/>
+    /// Initial sweep — enumerates all workspaces with <see cref="Workspace.IsEnabled"/>
     /// = <c>true</c>, creates a watcher per workspace, and subscribes its events. Safe to call
     /// once at startup; idempotent on repeat calls. Propagates <paramref name="ct"/>
     /// cancellation — the caller (<c>EngineHostedService.StopAsync</c>) is expected to wait
@@ -35,7 +35,7 @@ public interface IFileWatcherManager : IBackupTrigger, IDisposable
     /// <summary>
     /// Adds a watcher for a single workspace, or replaces the existing one if the workspace's
     /// folder paths / exclusion rules / debounce settings changed. No-op when
-    /// <see cref="Workspace.WatchModeEnabled"/> is <c>false</c> — but a previously-running
+    /// <see cref="Workspace.IsEnabled"/> is <c>false</c> — but a previously-running
     /// watcher is stopped (so toggling watch from on → off from the UI takes effect without
     /// an app restart).
     /// </summary>
