@@ -105,8 +105,7 @@ public sealed class SleepPreventionService : IHostedService, IDisposable
 
     private void UpdateSleepState()
     {
-        bool shouldPrevent = _activeRuns > 0 && _settings.Current.PreventSleep;
-        _shouldPreventSleep = shouldPrevent;
+        _shouldPreventSleep = _activeRuns > 0 && _settings.Current.PreventSleep;
         _stateChanged.Set();
     }
 
@@ -123,9 +122,7 @@ public sealed class SleepPreventionService : IHostedService, IDisposable
             
             // The flag is read after Reset, so a change signalled before this read is still acted
             // on.
-            bool req = _shouldPreventSleep;
-            
-            if (req)
+            if (_shouldPreventSleep)
             {
                 if (!currentlyActive)
                 {

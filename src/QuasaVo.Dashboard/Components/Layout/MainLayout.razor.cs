@@ -189,10 +189,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     {
         try
         {
-            //ui theme color
-            var col = AppSettings.Current.Theme;
-
-            await JS.InvokeVoidAsync("setTheme", col);
+            await JS.InvokeVoidAsync("setTheme", AppSettings.Current.Theme);
         }
         catch (Exception ex) when (ex is JSDisconnectedException or JSException or OperationCanceledException)
         {

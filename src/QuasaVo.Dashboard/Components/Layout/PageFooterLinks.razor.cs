@@ -17,12 +17,12 @@ public class PageFooterLinks : ComponentBase
     /// </summary>
     [Parameter] public string CurrentPage { get; set; } = "";
 
-    private record NavLink(string Href, string Label);
+    private record FooterLink(string Href, string Label);
 
     /// <summary>
     /// Labels are looked up again on every render, since this sequence is rebuilt each time.
     /// </summary>
-    private IEnumerable<NavLink> Links()
+    private IEnumerable<FooterLink> Links()
     {
         yield return new("/about", L["LinkAbout"]);
         yield return new("/changelog", L["LinkChangelog"]);

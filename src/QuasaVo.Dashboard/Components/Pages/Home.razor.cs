@@ -84,9 +84,9 @@ public class Home : ComponentBase, IDisposable
             {
                 // The live counter and the stored counter can each lag the other, so the larger
                 // one is taken: a live 40 MB against a stored 25 MB contributes 40 MB.
-                var sw = kvp.Value.BytesWritten;
-                var hw = _lastRuns.TryGetValue(kvp.Key, out var r) ? r.BytesWritten : 0L;
-                return Math.Max(sw, hw);
+                var liveBytes = kvp.Value.BytesWritten;
+                var storedBytes = _lastRuns.TryGetValue(kvp.Key, out var r) ? r.BytesWritten : 0L;
+                return Math.Max(liveBytes, storedBytes);
             });
 
     /// <summary>
@@ -101,7 +101,7 @@ public class Home : ComponentBase, IDisposable
         _                              => _workspaces
     };
 
-    // ── Smart idle state (DASH-03) ────────────────────────────────────────────
+    // ── Smart idle state ────────────────────────────────────────────
 
     /// <summary>True when no backup is running, queued, or just dispatched this page session.</summary>
     private bool IsSystemIdle =>
@@ -161,11 +161,11 @@ public class Home : ComponentBase, IDisposable
         if (parts.Count == 0)
             return "No automatic triggers configured - use Run now to start a backup manually.";
 
-        var s2 = string.Join(", ", parts) + ".";
+        var sentence = string.Join(", ", parts) + ".";
         // With file-change triggering only, the text begins "also…", and this capitalises it to
         // "Also triggers when file changes are detected in the source folder. Use Run now to start
         // immediately."
-        return char.ToUpper(s2[0]) + s2[1..] + " Use Run now to start immediately.";
+        return char.ToUpper(sentence[0]) + sentence[1..] + " Use Run now to start immediately.";
     }
 
     protected override void OnInitialized()
@@ -369,8 +369,7 @@ public class Home : ComponentBase, IDisposable
         var workspaceRepo = scope.ServiceProvider.GetRequiredService<IWorkspaceRepository>();
         var runRepo = scope.ServiceProvider.GetRequiredService<IBackupRunRepository>();
 
-        var allWorkspaces = await workspaceRepo.GetAllAsync();
-        _workspaces = allWorkspaces.ToList();
+        _workspaces = (await workspaceRepo.GetAllAsync()).ToList();
         var deletedWorkspaces = await workspaceRepo.GetDeletedAsync();
         // The index also holds trashed workspaces, so recent runs of a deleted workspace still
         // resolve a name and the Deleted badge. ToDictionary throws if one Id appears twice across
@@ -389,8 +388,7 @@ public class Home : ComponentBase, IDisposable
 
         // Only the newest 200 runs are read. Today's counters are computed from these, so if a day
         // has more than 200 runs they do not all count; the table shows just the first 30.
-        var allRuns = await runRepo.GetRecentAsync(200);
-        var recentRuns = allRuns.ToList();
+        var recentRuns = (await runRepo.GetRecentAsync(200)).ToList();
         _recentRuns = recentRuns.Take(30).ToList();
 
         // Seed _liveProgress for any in-flight run - covers the case where the user
@@ -422,9 +420,9 @@ public class Home : ComponentBase, IDisposable
         // together with whatever offline flags were found.
         _loading = false;
 
-        // Check source folder availability for Tier 2+ users (DASH-04)
+        // Check source folder availability for Tier 2+ users
         _sourcesOffline.Clear();
-        // The check applies only from the DirectPacks tier up and only to enabled workspaces. It
+        // The check applies only from the Personal tier up and only to enabled workspaces. It
         // runs on every reload, so an unreachable folder is probed every 10 seconds.
         if (Licence.IsAtLeast(LicenceTier.Personal))
         {
@@ -759,15 +757,15 @@ public class Home : ComponentBase, IDisposable
         // Every is clamped to at least 1. Weekly ignores it and always allows 168 hours, and any
         // other frequency allows 24. Example: Daily with Every 2 and a last backup 49 hours ago is
         // overdue. A workspace that has never run is never overdue.
-        var intervalHours = Math.Max(1, ws.Schedule.Every);
-        var thisIntervalHours = ws.Schedule.Frequency switch
+        var every = Math.Max(1, ws.Schedule.Every);
+        var intervalHours = ws.Schedule.Frequency switch
         {
-            ScheduleFrequency.Hourly => 1d * intervalHours,
-            ScheduleFrequency.Daily => 24d * intervalHours,
+            ScheduleFrequency.Hourly => 1d * every,
+            ScheduleFrequency.Daily => 24d * every,
             ScheduleFrequency.Weekly => 168d,
             _ => 24d
         };
-        return DateTimeOffset.UtcNow > ws.LastBackupAt.Value.AddHours(thisIntervalHours);
+        return DateTimeOffset.UtcNow > ws.LastBackupAt.Value.AddHours(intervalHours);
     }
 
     private static string StatusClass(BackupRun? run) => run?.Status switch

@@ -373,7 +373,7 @@ public class Logs : ComponentBase, IDisposable
 
             // Apply level filter then take the most recent MaxLines lines, newest first.
             IEnumerable<string> filtered = _levelFilter == "All"
-                ? (IEnumerable<string>)allLines
+                ? allLines
                 : allLines.Where(l => l.Contains($"[{_levelFilter}]", StringComparison.OrdinalIgnoreCase));
 
             // Apply text filter

@@ -98,8 +98,7 @@ public partial class Onboarding : ComponentBase
         // existing workspace sends the user away, so this wizard only ever creates the first one.
         await using var scope = ScopeFactory.CreateAsyncScope();
         var repo = scope.ServiceProvider.GetRequiredService<IWorkspaceRepository>();
-        int count = (await repo.GetAllAsync()).Count;
-        if (count >= 1)
+        if ((await repo.GetAllAsync()).Count >= 1)
         {
             Nav.NavigateTo("/", forceLoad: false, replace: true);
         }
@@ -336,8 +335,7 @@ public partial class Onboarding : ComponentBase
             var root = Path.GetPathRoot(path);
             if (string.IsNullOrEmpty(root))
                 return false;
-            var info = new DriveInfo(root);
-            return info.DriveType == DriveType.Removable;
+            return new DriveInfo(root).DriveType == DriveType.Removable;
         }
         catch
         {

@@ -841,10 +841,9 @@ public class Settings : ComponentBase
         _importMessage = null;
         try
         {
-            var file = e.File;
             // Files over 5 MiB (5 * 1024 * 1024 = 5,242,880 bytes) make the stream throw while it
             // is read. That lands in the catch below as "Import failed".
-            await using var stream = file.OpenReadStream(maxAllowedSize: 5 * 1024 * 1024);
+            await using var stream = e.File.OpenReadStream(maxAllowedSize: 5 * 1024 * 1024);
             var package = await JsonSerializer.DeserializeAsync<WorkspacesExportPackage>(
                 stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 

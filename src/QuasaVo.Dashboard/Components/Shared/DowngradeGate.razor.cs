@@ -50,7 +50,7 @@ public class DowngradeGate : ComponentBase, IAsyncDisposable
             // Subscribe to future downgrade triggers.
             DowngradeSvc.TriggerFired += OnTriggerFired;
 
-            // Strip prohibited rules from all workspaces unconditionally on startup (LO-4).
+            // Strip prohibited rules from all workspaces unconditionally on startup.
             // A user below Pro should never keep Pro-only workspace rules
             // from a previous licence period.
             await StripProhibitedRulesAsync();

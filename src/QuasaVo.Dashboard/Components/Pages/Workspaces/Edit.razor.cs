@@ -268,8 +268,7 @@ public partial class Edit : ComponentBase
                 var destMissing = false;
                 if (!string.IsNullOrWhiteSpace(destTrimmed))
                 {
-                    var r = await NetworkPathHelper.ProbeDirectoryExistsAsync(destTrimmed);
-                    destMissing = r == QuasaVo.Engine.NetworkPathHelper.PathProbeResult.NotFound;
+                    destMissing = await NetworkPathHelper.ProbeDirectoryExistsAsync(destTrimmed) == NetworkPathHelper.PathProbeResult.NotFound;
                     // Unknown = NAS sleeping or slow; don't warn - just save and let engine retry
                 }
 
@@ -279,8 +278,7 @@ public partial class Edit : ComponentBase
                     var trimmed = src.Trim();
                     // Each source is probed in turn. Only NotFound is reported, and a blank entry
                     // is never probed.
-                    var r2 = await NetworkPathHelper.ProbeDirectoryExistsAsync(trimmed);
-                    if (r2 == QuasaVo.Engine.NetworkPathHelper.PathProbeResult.NotFound)
+                    if (await NetworkPathHelper.ProbeDirectoryExistsAsync(trimmed) == NetworkPathHelper.PathProbeResult.NotFound)
                         srcMissing.Add(trimmed);
                 }
 
@@ -672,7 +670,7 @@ public partial class Edit : ComponentBase
                 .Select(r => new ExclusionRule
                 {
                     Type = r.Type,
-                    // MaxSizeBytes stores raw bytes internally - convert MB input back.
+                    // MaxFileSizeBytes stores raw bytes internally - convert MB input back.
                     Value = r.Type == ExclusionRuleType.MaxFileSizeBytes
                         ? (long.TryParse(r.Value, out var mb) ? (mb * 1_048_576).ToString() : r.Value)
                         : r.Value.Trim(),
@@ -870,10 +868,10 @@ public partial class Edit : ComponentBase
     private void OnScheduleToggle(ChangeEventArgs e)
     {
         // The checkbox change event carries a bool, so anything other than true counts as off.
-        var checked_ = e.Value is true;
-        _model.ScheduleFrequency = checked_ ? ScheduleFrequency.Daily : ScheduleFrequency.None;
+        var isChecked = e.Value is true;
+        _model.ScheduleFrequency = isChecked ? ScheduleFrequency.Daily : ScheduleFrequency.None;
         // Switching on always starts at Daily, which also resets Every and fills an unset time.
-        if (checked_) OnFrequencyChanged();
+        if (isChecked) OnFrequencyChanged();
     }
 
     /// <summary>Reset stale schedule options and default the time to the app Settings
@@ -961,7 +959,7 @@ public partial class Edit : ComponentBase
         // from the database in edit mode (per workspace persisted value).
         if (_isNew)
         {
-            // Defaults are 120 seconds for Video, 15 for Photography and 30 for every other
+            // Defaults are 120 seconds for Videography, 15 for Photography and 30 for every other
             // profile.
             _model.DebounceSeconds = _model.Profile switch
             {

@@ -1,6 +1,7 @@
 using QuasaVo.Core.Abstractions;
 using QuasaVo.Core.Models;
 using QuasaVo.Dashboard.Helpers;
+using QuasaVo.Engine.Strategies;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using IOPath = System.IO.Path;
@@ -41,10 +42,9 @@ public partial class History : ComponentBase
             _workspace = await WorkspaceRepo.GetByIdAsync(Id);
             if (_workspace is not null)
             {
-                // Runs are capped at 100 here, and the page shows only the first 30 below the Solo
+                // Runs are capped at 100 here, and the page shows only the first 30 below the Personal
                 // tier.
-                var runs = await RunRepo.GetByWorkspaceAsync(Id, limit: 100);
-                _runs = runs.ToList();
+                _runs = (await RunRepo.GetByWorkspaceAsync(Id, limit: 100)).ToList();
             }
         }
         catch (Exception ex)
@@ -140,8 +140,7 @@ public partial class History : ComponentBase
 
             if (IsTextFile(ext))
             {
-                var text = await File.ReadAllTextAsync(historyPath);
-                _historyPreviewText = text;
+                _historyPreviewText = await File.ReadAllTextAsync(historyPath);
                 return;
             }
 
@@ -161,7 +160,7 @@ public partial class History : ComponentBase
             return IOPath.Combine(_workspace.NasDestinationPath, relativePath);
 
         // Snapshot: find the yyyyMMdd_HHmmss subfolder matching this run's time, then append relativePath
-        var snapsRoot = IOPath.Combine(_workspace.NasDestinationPath, "_snapshots");
+        var snapsRoot = IOPath.Combine(_workspace.NasDestinationPath, IncrementalBackupStrategy.SnapshotFolderName);
         List<string> folders;
         // Any failure to list the snapshots folder is treated like a missing file.
         try

@@ -195,7 +195,7 @@ public partial class Index
     }
 
     /// <summary>
-    /// Cancelled, Queued and Interrupted share the warning style, and any other status falls back
+    /// Cancelled, WaitingForDestination and Interrupted share the warning style, and any other status falls back
     /// to bg-secondary.
     /// </summary>
     private static string RunStatusClass(BackupRun run) => run.Status switch

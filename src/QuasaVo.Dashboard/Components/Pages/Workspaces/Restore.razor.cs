@@ -1,5 +1,6 @@
 using QuasaVo.Core.Abstractions;
 using QuasaVo.Core.Models;
+using QuasaVo.Engine.Strategies;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 
@@ -41,7 +42,7 @@ public partial class Restore : ComponentBase
         // empty and the page shows a notice.
         if (_workspace is not null && _workspace.BackupMethod == BackupMethod.Incremental)
         {
-            var snapshotsRoot  = Path.Combine(_workspace.NasDestinationPath, "_snapshots");
+            var snapshotsRoot  = Path.Combine(_workspace.NasDestinationPath, IncrementalBackupStrategy.SnapshotFolderName);
             var snapshotDirs   = await NasClient.ListDirectoriesAsync(snapshotsRoot);
             // Snapshot folder names start with yyyyMMdd_HHmmss, so descending string order is also
             // newest-first order, because every path shares the same root.
