@@ -43,8 +43,7 @@ internal static class QuasaVoLaunchHelper
     /// </summary>
     private static void OpenDashboardWhenReady()
     {
-        var ready = DashboardReachability.WaitUntilReadyAsync(TimeSpan.FromSeconds(20)).GetAwaiter().GetResult();
-        if (ready)
+        if (DashboardReachability.WaitUntilReadyAsync(TimeSpan.FromSeconds(20)).GetAwaiter().GetResult())
         {
             Program.OpenDashboardInBrowser();
         }

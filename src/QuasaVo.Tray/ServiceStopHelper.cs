@@ -62,7 +62,7 @@ internal static class ServiceStopHelper
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "net.exe"),
-                    Arguments = "stop QuasaVo",
+                    Arguments = $"stop {ServiceName}",
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
