@@ -101,7 +101,7 @@ public class Home : ComponentBase, IDisposable
         _                              => _workspaces
     };
 
-    // ── Smart idle state ────────────────────────────────────────────
+    // ── Smart idle state ──────────────────────────────────────────────────────
 
     /// <summary>True when no backup is running, queued, or just dispatched this page session.</summary>
     private bool IsSystemIdle =>
